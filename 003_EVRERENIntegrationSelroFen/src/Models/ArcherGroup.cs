@@ -1,0 +1,33 @@
+using Newtonsoft.Json.Linq;
+
+namespace EVREREN.Integration.SelroFen.Models
+{
+  public class ArcherGroup : ArcherSelectedObject
+  {
+    private static string ObjectType = "ArcherGroup";
+
+    public bool HasRead { get; set; }
+
+    public bool HasUpdate { get; set; }
+
+    public bool HasDelete { get; set; }
+
+    public ArcherGroup()
+    {
+    }
+
+    /// <summary>
+    /// Adds the three permission flags after the shared Id, Guid and update information.
+    /// </summary>
+    public override JObject ToJSON()
+    {
+      JObject j = BaseJsonObject(ObjectType);
+
+      j.Add("HasRead", HasRead);
+      j.Add("HasUpdate", HasUpdate);
+      j.Add("HasDelete", HasDelete);
+
+      return j;
+    }
+  }
+}
