@@ -12,7 +12,7 @@ namespace AuditLogListener
   {
     private static void Main(string[] args)
     {
-      RSALogger.Debug("Running Audit Log Listener");
+      EVRERENLogger.Debug("Running Audit Log Listener");
 
       if ((args != null) && (args.Length >= 1)) {
         
@@ -27,7 +27,7 @@ namespace AuditLogListener
             return;
         }
 
-        RSALogger.Debug("Console Mode requested");
+        EVRERENLogger.Debug("Console Mode requested");
         var listener = new AuditLogListener.Listeners.AuditLogListener();
 
         try {
@@ -35,11 +35,11 @@ namespace AuditLogListener
           listener.Listen();
         }
         catch (Exception ex) {
-          RSALogger.Error("Exception was caught: " + ex.Unwind());
+          EVRERENLogger.Error("Exception was caught: " + ex.Unwind());
         }
       }
       else {
-        RSALogger.Info("Service Mode requested");
+        EVRERENLogger.Info("Service Mode requested");
         var servicesToRun = new ServiceBase[] {
                                   new AuditLogListenerService
                                     {

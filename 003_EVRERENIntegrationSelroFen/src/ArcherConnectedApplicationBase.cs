@@ -49,13 +49,13 @@ namespace EVREREN.Integration.SelroFen
             // happen before the ArcherAPI client below opens any connection.
             ServicePointManager.SecurityProtocol = SecurityProtocolType;
 
-            ArcherBaseUrl = ConfigHelper.SafeLoadConfigStringValue("archerBaseUrl");
-            CacheFile = ConfigHelper.SafeLoadConfigStringValue("cacheFilePath");
+            ArcherBaseUrl = ConfigHelper.SafeLoadConfigStringValue("archerBaseUrl", true);
+            CacheFile = ConfigHelper.SafeLoadConfigStringValue("cacheFilePath", true);
             CacheFileEncryptionPassphrase = ConfigHelper.SafeLoadConfigStringValue("cacheFileEncryptionPassphrase", false);
-            UseSslValidation = ConfigHelper.SafeLoadConfigBoolValue("useSslValidation");
-            ArcherInstance = ConfigHelper.SafeLoadConfigStringValue("archerInstance");
-            ArcherUser = ConfigHelper.SafeLoadConfigStringValue("archerUser");
-            ArcherPassword = ConfigHelper.SafeLoadConfigStringValue("archerPassword");
+            UseSslValidation = ConfigHelper.SafeLoadConfigBoolValue("useSslValidation", true);
+            ArcherInstance = ConfigHelper.SafeLoadConfigStringValue("archerInstance", true);
+            ArcherUser = ConfigHelper.SafeLoadConfigStringValue("archerUser", true);
+            ArcherPassword = ConfigHelper.SafeLoadConfigStringValue("archerPassword", true);
             // Optional. When the setting is absent, this falls back to 30000 ms (30 seconds).
             HttpTimeoutMilliseconds = ConfigHelper.SafeLoadConfigIntValue("httpTimeoutMilliseconds", false, HTTP_TIMEOUT_MILLISECONDS_DEFAULT);
 

@@ -13,7 +13,6 @@ using System.Threading.Tasks;
 using System.Reflection;
 using System.Xml;
 using System.Xml.XPath;
-using EVREREN.Integration.SelroFen.Exceptions;
 using EVREREN.Integration.SelroFen.Models;
 using EVREREN.Integration.Common.Logging;
 using Newtonsoft.Json.Linq;

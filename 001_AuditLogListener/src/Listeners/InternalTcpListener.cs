@@ -26,13 +26,13 @@ namespace AuditLogListener.Listeners
 
         var bytes = new byte[1024];
 
-        RSALogger.Info(WriteMessageHeader());
+        EVRERENLogger.Info(WriteMessageHeader());
 
         while (true) {
-          RSALogger.Debug("Waiting for a connection...");
+          EVRERENLogger.Debug("Waiting for a connection...");
 
           TcpClient client = m_listener.AcceptTcpClient();
-          RSALogger.Debug(string.Format("Connect on port {0} at ip {1} for TCP.", Port, IpAddress));
+          EVRERENLogger.Debug(string.Format("Connect on port {0} at ip {1} for TCP.", Port, IpAddress));
 
           NetworkStream stream = client.GetStream();
           int i = TryReadFromStream(bytes, stream);
@@ -45,11 +45,11 @@ namespace AuditLogListener.Listeners
               stream.Write(msg, 0, msg.Length);
             }
             catch (Exception ex) {
-              RSALogger.Fatal("An IOException was caught while writing to the stream. This probably means that the server closed the connection.: " + ex.Unwind());
+              EVRERENLogger.Fatal("An IOException was caught while writing to the stream. This probably means that the server closed the connection.: " + ex.Unwind());
             }
 
             if (data != string.Empty) {
-              RSALogger.Info(ParseMessage(data));
+              EVRERENLogger.Info(ParseMessage(data));
             }
 
             i = TryReadFromStream(bytes, stream);
@@ -59,10 +59,10 @@ namespace AuditLogListener.Listeners
         }
       }
       catch (SocketException ex) {
-        RSALogger.Fatal("A socket exception was caught: " + ex.Unwind());
+        EVRERENLogger.Fatal("A socket exception was caught: " + ex.Unwind());
       }
       catch (Exception ex) {
-        RSALogger.Fatal("A general exception was caught: " + ex.Unwind());
+        EVRERENLogger.Fatal("A general exception was caught: " + ex.Unwind());
       }
       finally {
         if (m_listener != null) {
@@ -79,7 +79,7 @@ namespace AuditLogListener.Listeners
         readResult = stream.Read(bytes, 0, bytes.Length);
       }
       catch (System.IO.IOException) {
-        RSALogger.Warn("\r\nThe server closed the connection. If you are testing the connection from the ACP, this is expected behavior. After sending the test packet and receiving the acknowledgement, the ACP closes the connection.");
+        EVRERENLogger.Warn("\r\nThe server closed the connection. If you are testing the connection from the ACP, this is expected behavior. After sending the test packet and receiving the acknowledgement, the ACP closes the connection.");
       }
 
       return readResult;

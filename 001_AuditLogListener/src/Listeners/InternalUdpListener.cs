@@ -26,22 +26,22 @@ namespace AuditLogListener.Listeners
       try {
         m_udpClient = new UdpClient(ipEndpoint);
 
-        RSALogger.Info(WriteMessageHeader());
+        EVRERENLogger.Info(WriteMessageHeader());
 
         while (true) {
-          RSALogger.Debug("Waiting for a message... ");
+          EVRERENLogger.Debug("Waiting for a message... ");
           var incomingPacket = m_udpClient.Receive(ref remoteIpEndpoint);
 
-          RSALogger.Debug("Message received");
+          EVRERENLogger.Debug("Message received");
           var message = Encoding.ASCII.GetString(incomingPacket, 0, incomingPacket.Length);
-          RSALogger.Info(ParseMessage(message));
+          EVRERENLogger.Info(ParseMessage(message));
         }
       }
       catch (SocketException ex) {
-        RSALogger.Fatal("A SocketException was caught: " + ex.Unwind());
+        EVRERENLogger.Fatal("A SocketException was caught: " + ex.Unwind());
       }
       catch (Exception ex) {
-        RSALogger.Fatal("A general exception was caught: " + ex.Unwind());
+        EVRERENLogger.Fatal("A general exception was caught: " + ex.Unwind());
       }
       finally {
         if (m_udpClient != null) {
