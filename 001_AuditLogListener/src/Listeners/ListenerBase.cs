@@ -77,7 +77,11 @@ namespace AuditLogListener.Listeners
           inputParameter = archerLog.Substring(inputIndex + 16, outputIndex - (inputIndex + 16));
         }
 
-        if (successIndex == -1) {
+        if (outputIndex == -1) {
+          outputValues = string.Empty;
+          success = string.Empty;
+        }
+        else if (successIndex == -1) {
           outputValues = archerLog.Substring(outputIndex + 14, archerLog.Length - 1 - (outputIndex + 14));
           success = string.Empty;
         }
