@@ -31,7 +31,6 @@ namespace EVREREN.Integration.Common.Configuration
             catch (Exception)
             {
                 ResetConfigValue(SettingName);
-                Config.Save();
                 return Config.AppSettings.Settings[SettingName].Value.ToString();
             }
         }
