@@ -77,7 +77,7 @@ namespace EVREREN.Integration.SelroFen
             PersistentFilePassphrase = string.Empty;
 
             GuidToName = new Hashtable();
-            NameToGuid = new Hashtable();
+            NameToGuid = new Hashtable(StringComparer.OrdinalIgnoreCase);
             GuidToId = new Hashtable();
             IdToGuid = new Hashtable();
 
