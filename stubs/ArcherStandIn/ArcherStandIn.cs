@@ -1,0 +1,386 @@
+// ArcherStandIn: a plain stand-in for an Archer server, NOT the real platform. It plays the
+// REST interface and the document export pages that EVREREN.Integration.SelroFen calls, keeps
+// everything in memory and answers from what it holds: the starting data of instance.json and
+// what callers create. Start: mono ArcherStandIn.exe http://127.0.0.1:8085/ instance.json
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Web;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace ArcherStandIn
+{
+    public class ArcherStandIn
+    {
+        private readonly object m_lock = new object();
+        private readonly JObject m_data;
+        private readonly Dictionary<string, int> m_sessions = new Dictionary<string, int>();
+        private readonly Dictionary<int, JObject> m_content = new Dictionary<int, JObject>();
+        private readonly Dictionary<int, JObject> m_attachments = new Dictionary<int, JObject>();
+        private readonly Dictionary<string, JObject> m_exports = new Dictionary<string, JObject>();
+        private int m_nextId = 1000;
+        private HttpListener m_listener;
+
+        public ArcherStandIn(string dataFile)
+        {
+            m_data = JObject.Parse(File.ReadAllText(dataFile));
+        }
+
+        public static void Main(string[] args)
+        {
+            var standIn = new ArcherStandIn(args[1]);
+            standIn.Start(args[0]);
+            Console.WriteLine("Archer stand-in listening on " + args[0]);
+            Thread.Sleep(Timeout.Infinite);
+        }
+
+        public void Start(string prefix)
+        {
+            m_listener = new HttpListener();
+            m_listener.Prefixes.Add(prefix);
+            m_listener.Start();
+            new Thread(() =>
+            {
+                while (m_listener.IsListening)
+                {
+                    try
+                    {
+                        var context = m_listener.GetContext();
+                        ThreadPool.QueueUserWorkItem(_ => Handle(context));
+                    }
+                    catch (Exception)
+                    {
+                        // The listener was stopped.
+                    }
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Stop()
+        {
+            m_listener.Stop();
+        }
+
+        private void Handle(HttpListenerContext context)
+        {
+            var request = context.Request;
+            string body;
+            using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
+            {
+                body = reader.ReadToEnd();
+            }
+            var verb = request.Headers["X-Http-Method-Override"] ?? request.HttpMethod;
+            var path = request.Url.AbsolutePath.TrimEnd('/').ToLowerInvariant();
+            int status = 200;
+            string answer;
+            string contentType = "application/json";
+            try
+            {
+                lock (m_lock)
+                {
+                    if (path.StartsWith("/api/core/"))
+                    {
+                        var auth = request.Headers["Authorization"] ?? "";
+                        var token = auth.Contains("session-id=\"") ? auth.Split('"')[1] : "";
+                        var route = path.Substring("/api/core/".Length);
+                        if (route != "security/login" && !m_sessions.ContainsKey(token))
+                        {
+                            status = 401;
+                            answer = "";
+                        }
+                        else
+                        {
+                            answer = Rest(verb, route, body, token).ToString(Formatting.None);
+                        }
+                    }
+                    else if (path == "/genericcontent/exportreportcreation.aspx")
+                    {
+                        contentType = "text/html";
+                        var cookie = request.Cookies["__ArcherSessionCookie__"];
+                        if (cookie == null || !m_sessions.ContainsKey(cookie.Value))
+                        {
+                            status = 401;
+                            answer = "";
+                        }
+                        else
+                        {
+                            answer = ExportPage(verb, request.QueryString, HttpUtility.ParseQueryString(body));
+                        }
+                    }
+                    else
+                    {
+                        status = 404;
+                        answer = "";
+                    }
+                }
+            }
+            catch (KeyNotFoundException ex)
+            {
+                status = 404;
+                answer = ex.Message;
+            }
+            var bytes = Encoding.UTF8.GetBytes(answer);
+            context.Response.StatusCode = status;
+            context.Response.ContentType = contentType;
+            context.Response.ContentLength64 = bytes.Length;
+            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            context.Response.Close();
+        }
+
+        #region REST
+
+        private static JObject Success(JToken requestedObject)
+        {
+            return new JObject { { "IsSuccessful", true }, { "RequestedObject", requestedObject }, { "ValidationMessages", new JArray() } };
+        }
+
+        private static JObject Refusal(string reason)
+        {
+            var message = new JObject { { "Description", reason }, { "MessageKey", "ValidationMessageTemplates:" + reason.Replace(" ", "") }, { "Reason", reason }, { "ResourcedMessage", reason } };
+            return new JObject { { "IsSuccessful", false }, { "RequestedObject", null }, { "ValidationMessages", new JArray(message) } };
+        }
+
+        private static JArray SuccessEach(IEnumerable<JToken> items)
+        {
+            return new JArray(items.Select(Success));
+        }
+
+        private JToken Rest(string verb, string route, string body, string token)
+        {
+            var parts = route.Split('/');
+            var last = parts[parts.Length - 1];
+            int id;
+            var hasId = int.TryParse(last, out id);
+            var parent = hasId ? route.Substring(0, route.Length - last.Length - 1) : route;
+            var read = verb == "GET";
+
+            if (parts[0] == "security" && parts[1] == "validate")
+            {
+                return m_sessions.ContainsKey(last) ? Success(new JObject { { "SessionToken", last }, { "UserId", m_sessions[last] } }) : Refusal("Invalid session");
+            }
+            switch (route)
+            {
+                case "security/login":
+                    return Login(JObject.Parse(body));
+                case "security/logout":
+                    m_sessions.Remove((string)JObject.Parse(body)["Value"]);
+                    return Success(new JObject());
+                case "system/level":
+                    return SuccessEach(Items("Levels"));
+                case "system/application":
+                    return SuccessEach(Items("Applications"));
+                case "content":
+                    return SaveContent(verb, JObject.Parse(body), token);
+                case "content/deleteselections":
+                    return DeleteContent(JArray.Parse(body));
+                case "content/attachment":
+                    var attachmentId = m_nextId++;
+                    m_attachments[attachmentId] = new JObject { { "AttachmentName", JObject.Parse(body)["AttachmentName"] }, { "AttachmentBytes", JObject.Parse(body)["AttachmentBytes"] } };
+                    return Success(new JObject { { "Id", attachmentId } });
+            }
+            if (read && hasId)
+            {
+                switch (parent)
+                {
+                    case "system/fielddefinition/level":
+                        return SuccessEach(Items("Fields").Where(f => (int)f["LevelId"] == id).Select(f => new JObject(f.Properties().Where(p => p.Name != "ValuesListId"))));
+                    case "system/levellayout/level":
+                        return SuccessEach(Items("Layouts").Where(l => (int)l["LevelId"] == id));
+                    case "content":
+                        return m_content.ContainsKey(id) ? (JToken)Success(ReadContent(id)) : Refusal("Content record " + id + " does not exist");
+                    case "content/attachment":
+                        return m_attachments.ContainsKey(id) ? (JToken)Success(m_attachments[id]) : Refusal("Attachment " + id + " does not exist");
+                }
+            }
+            throw new KeyNotFoundException("No such resource: " + verb + " " + route);
+        }
+
+        private IEnumerable<JObject> Items(string name)
+        {
+            return m_data[name].Cast<JObject>();
+        }
+
+        private JObject User(int id)
+        {
+            return Items("Users").FirstOrDefault(u => (int)u["Id"] == id);
+        }
+
+        private JToken Login(JObject login)
+        {
+            var user = Items("Users").FirstOrDefault(u => string.Equals((string)u["UserName"], (string)login["Username"], StringComparison.OrdinalIgnoreCase));
+            if ((string)login["InstanceName"] != (string)m_data["InstanceName"] || user == null
+                || (string)user["Password"] != (string)login["Password"] || (int)user["AccountStatus"] != 1)
+            {
+                return Refusal("Invalid credentials");
+            }
+            var token = Guid.NewGuid().ToString("N");
+            m_sessions[token] = (int)user["Id"];
+            return Success(new JObject { { "SessionToken", token }, { "UserId", user["Id"] }, { "UserConfig", new JObject { { "TimeZoneId", "UTC" }, { "LanguageId", 1 } } } });
+        }
+
+        private JObject UpdateInformation(string createDate, int createLogin, string updateDate, int updateLogin)
+        {
+            return new JObject { { "CreateDate", createDate }, { "UpdateDate", updateDate }, { "CreateLogin", createLogin }, { "UpdateLogin", updateLogin } };
+        }
+
+        private JToken SaveContent(string verb, JObject request, string token)
+        {
+            var content = (JObject)request["Content"];
+            var levelId = (int?)content["LevelId"] ?? -1;
+            if (!Items("Levels").Any(l => (int)l["Id"] == levelId))
+            {
+                return Refusal("Level " + levelId + " does not exist");
+            }
+            var now = DateTime.UtcNow.ToString("o");
+            var userId = m_sessions[token];
+            JObject record;
+            if (verb == "PUT")
+            {
+                var id = (int?)content["Id"] ?? -1;
+                if (!m_content.TryGetValue(id, out record) || (int)record["LevelId"] != levelId)
+                {
+                    return Refusal("Content record " + id + " does not exist in level " + levelId);
+                }
+                record["Version"] = (int)record["Version"] + 1;
+                record["LastUpdated"] = now;
+                record["UpdateInformation"]["UpdateDate"] = now;
+                record["UpdateInformation"]["UpdateLogin"] = userId;
+            }
+            else
+            {
+                var id = m_nextId++;
+                record = new JObject
+                {
+                    { "Id", id }, { "LevelId", levelId },
+                    { "SequentialId", m_content.Values.Count(c => (int)c["LevelId"] == levelId) + 1 },
+                    { "LastUpdated", now }, { "Version", 1 },
+                    { "UpdateInformation", UpdateInformation(now, userId, now, userId) },
+                    { "FieldContents", new JObject() }
+                };
+                foreach (var tracking in Items("Fields").Where(f => (int)f["LevelId"] == levelId && (int)f["Type"] == 6))
+                {
+                    record["FieldContents"][(string)tracking["Id"]] = new JObject { { "Type", 6 }, { "FieldId", tracking["Id"] }, { "Value", id } };
+                }
+            }
+            var fieldContents = (JObject)content["FieldContents"] ?? new JObject();
+            foreach (var property in fieldContents.Properties())
+            {
+                var field = Items("Fields").FirstOrDefault(f => (string)f["Id"] == property.Name && (int)f["LevelId"] == levelId);
+                if (field == null)
+                {
+                    return Refusal("Field " + property.Name + " does not exist in level " + levelId);
+                }
+                var value = (JObject)property.Value.DeepClone();
+                value["Type"] = field["Type"];
+                value["FieldId"] = field["Id"];
+                record["FieldContents"][property.Name] = value;
+            }
+            foreach (JObject value in ((JObject)record["FieldContents"]).PropertyValues())
+            {
+                value["UpdateInformation"] = record["UpdateInformation"].DeepClone();
+            }
+            m_content[(int)record["Id"]] = record;
+            return Success(new JObject { { "Id", record["Id"] } });
+        }
+
+        private JObject ReadContent(int id)
+        {
+            var record = (JObject)m_content[id].DeepClone();
+            foreach (JObject value in ((JObject)record["FieldContents"]).PropertyValues())
+            {
+                if ((int)value["Type"] == 9 && value["Value"] is JArray)
+                {
+                    value["Value"] = new JArray(value["Value"].Select(c => new JObject
+                    {
+                        { "ContentId", c }, { "LevelId", m_content.ContainsKey((int)c) ? m_content[(int)c]["LevelId"] : null }
+                    }));
+                }
+            }
+            return record;
+        }
+
+        private JArray DeleteContent(JArray ids)
+        {
+            return new JArray(ids.Select(id => m_content.Remove((int)id) ? Success(id) : Refusal("Content record " + id + " does not exist")));
+        }
+
+        #endregion
+
+        #region Document export
+
+        private string ExportPage(string verb, System.Collections.Specialized.NameValueCollection query, System.Collections.Specialized.NameValueCollection form)
+        {
+            var contentId = int.Parse(query["contentId"]);
+            if (!m_content.ContainsKey(contentId))
+            {
+                throw new KeyNotFoundException("Content record " + contentId + " does not exist");
+            }
+            if (verb == "GET")
+            {
+                var state = Guid.NewGuid().ToString("N");
+                m_exports[state] = new JObject { { "ContentId", contentId }, { "Type", query["exportType"] } };
+                return "<html><body><form><input type=\"hidden\" name=\"__RS\" id=\"__RS\" value=\"" + state + "\" /></form></body></html>";
+            }
+            JObject export;
+            if (form["__RS"] == null || !m_exports.TryGetValue(form["__RS"], out export))
+            {
+                return "<html><body>Export state missing</body></html>";
+            }
+            m_exports.Remove(form["__RS"]);
+            var type = (string)export["Type"];
+            var fileId = m_nextId++;
+            m_attachments[fileId] = new JObject
+            {
+                { "AttachmentName", "Record_" + contentId + "." + type.ToLowerInvariant() },
+                { "AttachmentBytes", Convert.ToBase64String(Encoding.UTF8.GetBytes(Render(contentId, type))) }
+            };
+            return "<html><body><span>Export Complete!</span><a href=\"DownloadFile.aspx?fileId=" + fileId + "&Type=" + type + "\">Download</a></body></html>";
+        }
+
+        private string FieldText(JObject value)
+        {
+            var token = value["Value"] ?? value["IpAddressBytes"];
+            if (token is JObject && token["ValuesListIds"] != null)
+            {
+                var values = m_data["ValuesLists"].SelectMany(l => l["Values"]).ToList();
+                return string.Join("; ", token["ValuesListIds"].Select(v => (string)values.First(x => (int)x["Id"] == (int)v)["Name"]));
+            }
+            if (token is JArray)
+            {
+                return string.Join("; ", token.Select(t => t is JValue ? (string)t : t.ToString(Formatting.None)));
+            }
+            return token == null || token.Type == JTokenType.Null ? "" : token is JValue ? (string)token : token.ToString(Formatting.None);
+        }
+
+        /// <summary>
+        /// Renders a record as the asked type: Csv, Html and Xml as text; Pdf, Rtf and Excel as a plain
+        /// text rendering, since no document renderer is rebuilt here.
+        /// </summary>
+        private string Render(int contentId, string type)
+        {
+            var fields = ((JObject)m_content[contentId]["FieldContents"]).Properties()
+                .Select(p => new KeyValuePair<string, string>((string)Items("Fields").First(f => (string)f["Id"] == p.Name)["Name"], FieldText((JObject)p.Value)))
+                .ToList();
+            switch (type.ToLowerInvariant())
+            {
+                case "csv":
+                    Func<string, string> quote = s => "\"" + s.Replace("\"", "\"\"") + "\"";
+                    return string.Join(",", fields.Select(f => quote(f.Key))) + "\r\n" + string.Join(",", fields.Select(f => quote(f.Value))) + "\r\n";
+                case "html":
+                    return "<html><body><table>" + string.Concat(fields.Select(f => "<tr><th>" + HttpUtility.HtmlEncode(f.Key) + "</th><td>" + HttpUtility.HtmlEncode(f.Value) + "</td></tr>")) + "</table></body></html>";
+                case "xml":
+                    return new System.Xml.Linq.XElement("Record", new System.Xml.Linq.XAttribute("contentId", contentId),
+                        fields.Select(f => new System.Xml.Linq.XElement("Field", new System.Xml.Linq.XAttribute("name", f.Key), f.Value))).ToString();
+                default:
+                    return type + " rendering of record " + contentId + "\r\n" + string.Concat(fields.Select(f => f.Key + ": " + f.Value + "\r\n"));
+            }
+        }
+
+        #endregion
+    }
+}
