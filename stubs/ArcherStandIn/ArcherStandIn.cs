@@ -1,5 +1,5 @@
 // ArcherStandIn: a plain stand-in for an Archer server, NOT the real platform. It plays the
-// REST interface and the document export pages that EVREREN.Integration.SelroFen calls, keeps
+// REST and SOAP interfaces and the document export pages that EVREREN.Integration.SelroFen calls, keeps
 // everything in memory and answers from what it holds: the starting data of instance.json and
 // what callers create. Start: mono ArcherStandIn.exe http://127.0.0.1:8085/ instance.json
 using System;
@@ -10,6 +10,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Web;
+using System.Xml.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -111,6 +112,11 @@ namespace ArcherStandIn
                         {
                             answer = ExportPage(verb, request.QueryString, HttpUtility.ParseQueryString(body));
                         }
+                    }
+                    else if (path.StartsWith("/ws/") && path.EndsWith(".asmx"))
+                    {
+                        contentType = "text/xml";
+                        answer = Soap(path.Substring(4, path.Length - 9), XDocument.Parse(body), out status);
                     }
                     else
                     {
@@ -278,6 +284,16 @@ namespace ArcherStandIn
                 var value = (JObject)property.Value.DeepClone();
                 value["Type"] = field["Type"];
                 value["FieldId"] = field["Id"];
+                if ((int)field["Type"] == 7 && value["Value"] is JArray)
+                {
+                    var order = 1;
+                    foreach (JObject link in value["Value"])
+                    {
+                        link["Id"] = link["Id"] ?? m_nextId++;
+                        link["SortOrder"] = link["SortOrder"] ?? order;
+                        order++;
+                    }
+                }
                 record["FieldContents"][property.Name] = value;
             }
             foreach (JObject value in ((JObject)record["FieldContents"]).PropertyValues())
@@ -307,6 +323,62 @@ namespace ArcherStandIn
         private JArray DeleteContent(JArray ids)
         {
             return new JArray(ids.Select(id => m_content.Remove((int)id) ? Success(id) : Refusal("Content record " + id + " does not exist")));
+        }
+
+        #endregion
+
+        #region SOAP
+
+        private static readonly XNamespace SoapNs = "http://schemas.xmlsoap.org/soap/envelope/";
+        private static readonly XNamespace ArcherNs = "http://archer-tech.com/webservices/";
+
+        private string Soap(string service, XDocument envelope, out int status)
+        {
+            var call = envelope.Root.Element(SoapNs + "Body").Elements().First();
+            var operation = call.Name.LocalName;
+            Func<string, string> argument = name => (string)call.Element(ArcherNs + name);
+            string result;
+            try
+            {
+                if (!m_sessions.ContainsKey(argument("sessionToken") ?? ""))
+                {
+                    throw new InvalidOperationException("Invalid session token");
+                }
+                result = SoapCall(service + "/" + operation, argument);
+            }
+            catch (Exception ex)
+            {
+                status = 500;
+                return new XElement(SoapNs + "Envelope", new XElement(SoapNs + "Body", new XElement(SoapNs + "Fault",
+                    new XElement("faultcode", "soap:Server"), new XElement("faultstring", ex.Message)))).ToString();
+            }
+            status = 200;
+            return new XElement(SoapNs + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", SoapNs), new XElement(SoapNs + "Body",
+                new XElement(ArcherNs + (operation + "Response"), new XElement(ArcherNs + (operation + "Result"), result)))).ToString();
+        }
+
+        private JObject ValuesListValue(Func<JToken, bool> match)
+        {
+            var value = m_data["ValuesLists"].SelectMany(l => l["Values"]).FirstOrDefault(match);
+            if (value == null)
+            {
+                throw new InvalidOperationException("No such values list value");
+            }
+            return (JObject)value;
+        }
+
+        private string SoapCall(string operation, Func<string, string> argument)
+        {
+            switch (operation)
+            {
+                case "field/GetValuesListItem":
+                    var value = ValuesListValue(v => (string)v["Id"] == argument("valuesListValueId"));
+                    return new XElement("SelectDefValues", new XElement("SelectDefValue",
+                        new XElement("id", value["Id"]), new XElement("guid", value["Guid"]), new XElement("name", value["Name"]))).ToString();
+                case "field/GetValuesListValueIdByGUID":
+                    return (string)ValuesListValue(v => string.Equals((string)v["Guid"], argument("GUID"), StringComparison.OrdinalIgnoreCase))["Id"];
+            }
+            throw new InvalidOperationException("Unknown operation " + operation);
         }
 
         #endregion
@@ -374,8 +446,8 @@ namespace ArcherStandIn
                 case "html":
                     return "<html><body><table>" + string.Concat(fields.Select(f => "<tr><th>" + HttpUtility.HtmlEncode(f.Key) + "</th><td>" + HttpUtility.HtmlEncode(f.Value) + "</td></tr>")) + "</table></body></html>";
                 case "xml":
-                    return new System.Xml.Linq.XElement("Record", new System.Xml.Linq.XAttribute("contentId", contentId),
-                        fields.Select(f => new System.Xml.Linq.XElement("Field", new System.Xml.Linq.XAttribute("name", f.Key), f.Value))).ToString();
+                    return new XElement("Record", new XAttribute("contentId", contentId),
+                        fields.Select(f => new XElement("Field", new XAttribute("name", f.Key), f.Value))).ToString();
                 default:
                     return type + " rendering of record " + contentId + "\r\n" + string.Concat(fields.Select(f => f.Key + ": " + f.Value + "\r\n"));
             }
