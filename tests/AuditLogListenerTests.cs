@@ -4,12 +4,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
-using System.Reflection;
 using System.ServiceProcess;
 using System.Text;
-using System.Threading;
 using AuditLogListener;
-using NLog;
 using Xunit;
 using Listener = AuditLogListener.Listeners.AuditLogListener;
 
@@ -21,26 +18,33 @@ namespace BackEnd.Tests
         private const string Parsed = "RSA|Archer|1.0|6.9|Inst1|Src1|2026-12-14T10:00|42|5|bob|2026-12-14|Login|user=bob|token|True|";
 
         /// <summary>
-        /// Runs AuditLogListener.exe under mono from a copy of its output folder, with the given
-        /// port and isTcp in its App.config, collecting what it prints.
+        /// Copies the listener's output folder, with the given port and isTcp in its App.config.
         /// </summary>
-        private static Process RunListener(List<string> output, string arguments, int port = 0, bool isTcp = false)
+        private static string CopyListener(int port, bool isTcp)
         {
             var source = AppDomain.CurrentDomain.BaseDirectory;
             var folder = Path.Combine(Path.GetTempPath(), "AuditLogListener-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            foreach (var name in new[] { "AuditLogListener.exe", "EVREREN.Integration.Common.dll", "NLog.dll", "NLog.config" })
+            foreach (var name in new[] { "AuditLogListener.exe", "EVREREN.Integration.Common.dll", "NLog.dll" })
             {
                 File.Copy(Path.Combine(source, name), Path.Combine(folder, name));
             }
+            File.Copy(Path.Combine(source, "AuditLogListener.NLog.config"), Path.Combine(folder, "NLog.config"));
             var config = File.ReadAllText(Path.Combine(source, "AuditLogListener.exe.config"))
                 .Replace("\"port\" value=\"5514\"", "\"port\" value=\"" + port + "\"")
                 .Replace("\"isTcp\" value=\"false\"", "\"isTcp\" value=\"" + isTcp.ToString().ToLower() + "\"");
             File.WriteAllText(Path.Combine(folder, "AuditLogListener.exe.config"), config);
+            return folder;
+        }
 
+        /// <summary>
+        /// Runs a command in the folder, collecting what it prints.
+        /// </summary>
+        private static Process Run(string folder, string command, string arguments, List<string> output)
+        {
             var process = new Process
             {
-                StartInfo = new ProcessStartInfo("mono", "AuditLogListener.exe " + arguments)
+                StartInfo = new ProcessStartInfo(command, arguments)
                 {
                     WorkingDirectory = folder,
                     UseShellExecute = false,
@@ -51,6 +55,11 @@ namespace BackEnd.Tests
             process.Start();
             process.BeginOutputReadLine();
             return process;
+        }
+
+        private static Process RunListener(List<string> output, string arguments, int port = 0, bool isTcp = false)
+        {
+            return Run(CopyListener(port, isTcp), "mono", "AuditLogListener.exe " + arguments, output);
         }
 
         private static bool Printed(List<string> output, string text)
@@ -159,25 +168,30 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public void ServiceStartsListeningAndStops()
+        public void ServiceUnderMonoServiceListensAndStopsOnSigterm()
         {
-            // Port 45514 comes from the tests' own App.config, which the service reads.
-            var log = TestSupport.CaptureLog(LogLevel.Info);
-            var service = new AuditLogListenerService();
-            var flags = BindingFlags.Instance | BindingFlags.NonPublic;
-            typeof(AuditLogListenerService).GetMethod("OnStart", flags).Invoke(service, new object[] { new string[0] });
+            var port = TestSupport.FreePort();
+            var folder = CopyListener(port, false);
+            var lockFile = Path.Combine(folder, "service.lock");
+            var log = Path.Combine(folder, "logs", "AuditLogListener.log");
+            Func<string, bool> logged = text => TestSupport.WaitUntil(() => File.Exists(log) && File.ReadAllText(log).Contains(text));
+            var host = Run(folder, "mono-service", "-l:" + lockFile + " -d:" + folder + " AuditLogListener.exe", new List<string>());
+            Assert.True(host.WaitForExit(20000));
+            Assert.True(TestSupport.WaitUntil(() => File.Exists(lockFile) && File.ReadAllText(lockFile).Trim() != ""));
+            var pid = File.ReadAllText(lockFile).Trim();
             try
             {
-                Assert.True(TestSupport.WaitForLog(log, "|Success|"));
-                SendUdp(45514, Message);
-                Assert.True(TestSupport.WaitForLog(log, "INFO " + Parsed));
+                Assert.True(logged("INFO Service Mode requested"));
+                Assert.True(logged("|Success|"));
+                SendUdp(port, Message);
+                Assert.True(logged("INFO " + Parsed));
             }
             finally
             {
-                typeof(AuditLogListenerService).GetMethod("OnStop", flags).Invoke(service, null);
+                Run(folder, "kill", pid, new List<string>()).WaitForExit(5000);
             }
-            var thread = (Thread)typeof(AuditLogListenerService).GetField("m_listenerThread", flags).GetValue(service);
-            Assert.True(thread.Join(5000));
+            Assert.True(logged("FATAL A SocketException was caught"));
+            Assert.True(TestSupport.WaitUntil(() => !Directory.Exists("/proc/" + pid)));
         }
 
         [Fact]
