@@ -24,12 +24,20 @@ namespace BackEnd.Tests
         public readonly string BaseUrl;
         public readonly string Folder;
 
-        public StandInFixture()
+        public StandInFixture() : this(true)
+        {
+        }
+
+        private StandInFixture(bool loadSettings)
         {
             BaseUrl = "http://127.0.0.1:" + TestSupport.FreePort();
             Server = new StandIn(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "instance.json"));
             Server.Start(BaseUrl + "/");
             Folder = NewFolder();
+            if (!loadSettings)
+            {
+                return;
+            }
             var settings = new Dictionary<string, string>
             {
                 { "archerBaseUrl", BaseUrl }, { "archerInstance", "StandIn" }, { "archerUser", "apiuser" },
@@ -40,6 +48,14 @@ namespace BackEnd.Tests
             File.WriteAllText(file, "<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration><appSettings>"
                 + string.Concat(settings.Select(s => "<add key=\"" + s.Key + "\" value=\"" + s.Value + "\" />")) + "</appSettings></configuration>");
             ConfigHelper.LoadExternalConfigFile(file);
+        }
+
+        /// <summary>
+        /// A stand-in of its own, holding only the starting data, for tests that count what it holds.
+        /// </summary>
+        public static StandInFixture Fresh()
+        {
+            return new StandInFixture(false);
         }
 
         public static string NewFolder()

@@ -172,21 +172,21 @@ namespace ArcherStandIn
             switch (route)
             {
                 case "security/login":
-                    return Login(JObject.Parse(body));
+                    return Login(ParseBody(body));
                 case "security/logout":
-                    m_sessions.Remove((string)JObject.Parse(body)["Value"]);
+                    m_sessions.Remove((string)ParseBody(body)["Value"]);
                     return Success(new JObject());
                 case "system/level":
                     return SuccessEach(Items("Levels"));
                 case "system/application":
                     return SuccessEach(Items("Applications"));
                 case "content":
-                    return SaveContent(verb, JObject.Parse(body), token);
+                    return SaveContent(verb, ParseBody(body), token);
                 case "content/deleteselections":
                     return DeleteContent(JArray.Parse(body));
                 case "content/attachment":
                     var attachmentId = m_nextId++;
-                    m_attachments[attachmentId] = new JObject { { "AttachmentName", JObject.Parse(body)["AttachmentName"] }, { "AttachmentBytes", JObject.Parse(body)["AttachmentBytes"] } };
+                    m_attachments[attachmentId] = new JObject { { "AttachmentName", ParseBody(body)["AttachmentName"] }, { "AttachmentBytes", ParseBody(body)["AttachmentBytes"] } };
                     return Success(new JObject { { "Id", attachmentId } });
             }
             if (read && hasId)
@@ -204,6 +204,14 @@ namespace ArcherStandIn
                 }
             }
             throw new KeyNotFoundException("No such resource: " + verb + " " + route);
+        }
+
+        /// <summary>
+        /// Keeps dates as the text that the caller sent.
+        /// </summary>
+        private static JObject ParseBody(string body)
+        {
+            return JsonConvert.DeserializeObject<JObject>(body, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
         }
 
         private IEnumerable<JObject> Items(string name)
@@ -349,7 +357,7 @@ namespace ArcherStandIn
             catch (Exception ex)
             {
                 status = 500;
-                return new XElement(SoapNs + "Envelope", new XElement(SoapNs + "Body", new XElement(SoapNs + "Fault",
+                return new XElement(SoapNs + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", SoapNs), new XElement(SoapNs + "Body", new XElement(SoapNs + "Fault",
                     new XElement("faultcode", "soap:Server"), new XElement("faultstring", ex.Message)))).ToString();
             }
             status = 200;
@@ -374,11 +382,117 @@ namespace ArcherStandIn
                 case "field/GetValuesListItem":
                     var value = ValuesListValue(v => (string)v["Id"] == argument("valuesListValueId"));
                     return new XElement("SelectDefValues", new XElement("SelectDefValue",
-                        new XElement("id", value["Id"]), new XElement("guid", value["Guid"]), new XElement("name", value["Name"]))).ToString();
+                        new XElement("id", (string)value["Id"]), new XElement("guid", (string)value["Guid"]), new XElement("name", (string)value["Name"]))).ToString();
                 case "field/GetValuesListValueIdByGUID":
                     return (string)ValuesListValue(v => string.Equals((string)v["Guid"], argument("GUID"), StringComparison.OrdinalIgnoreCase))["Id"];
+                case "search/ExecuteSearch":
+                    return Search(XElement.Parse(argument("searchOptions")), int.Parse(argument("pageNumber")));
+                case "search/SearchRecordsByReport":
+                    return Search(XElement.Parse((string)Find("SearchReports", argument("reportIdOrGuid"))["SearchReport"]), int.Parse(argument("pageNumber")));
+                case "search/GetSearchOptionsByGuid":
+                    return (string)Find("SearchReports", argument("searchReportGuid"))["SearchReport"];
+                case "search/GetSearchOptions":
+                    return (string)Find("SearchReports", argument("searchReportId"))["SearchReport"];
+                case "search/ExecuteStatisticSearchByReport":
+                    return Statistics(Find("StatisticsReports", argument("reportIdOrGuid")), int.Parse(argument("pageNumber")));
+                case "record/PerformMailMerge":
+                    return MailMerge(int.Parse(argument("contentId")), Find("MailMergeTemplates", argument("mailMergeTemplateId")));
             }
             throw new InvalidOperationException("Unknown operation " + operation);
+        }
+
+        private JObject Find(string collection, string idOrGuid)
+        {
+            var item = Items(collection).FirstOrDefault(r => (string)r["Id"] == idOrGuid || string.Equals((string)r["Guid"], idOrGuid, StringComparison.OrdinalIgnoreCase));
+            if (item == null)
+            {
+                throw new InvalidOperationException("No such item in " + collection + ": " + idOrGuid);
+            }
+            return item;
+        }
+
+        private IEnumerable<JObject> ModuleRecords(IEnumerable<int> modules)
+        {
+            var levels = Items("Levels").Where(l => !modules.Any() || modules.Contains((int)l["ModuleId"])).Select(l => (int)l["Id"]).ToList();
+            return m_content.Values.Where(c => levels.Contains((int)c["LevelId"])).OrderBy(c => (int)c["Id"]);
+        }
+
+        /// <summary>
+        /// Runs a SearchReport: its modules, keywords (matched against every field's text), display
+        /// fields and page size. Filter conditions are not applied.
+        /// </summary>
+        private string Search(XElement options, int page)
+        {
+            var criteria = options.Element("Criteria") ?? new XElement("Criteria");
+            var modules = criteria.Elements("ModuleCriteria").Elements("Module").Select(m => (int)m).ToList();
+            var keywords = ((string)criteria.Element("Keywords") ?? "").Trim();
+            var pageSize = (int?)options.Element("PageSize") ?? 50;
+            var display = options.Elements("DisplayFields").Elements("DisplayField")
+                .Select(d => Items("Fields").First(f => (string)f["Id"] == d.Value.Trim() || string.Equals((string)f["Guid"], d.Value.Trim(), StringComparison.OrdinalIgnoreCase))).ToList();
+            var matches = ModuleRecords(modules)
+                .Where(c => keywords == "" || FieldTexts(c).Any(t => t.Value.IndexOf(keywords, StringComparison.OrdinalIgnoreCase) >= 0)).ToList();
+            return new XElement("Records", new XAttribute("count", matches.Count),
+                matches.Skip((page - 1) * pageSize).Take(pageSize).Select(c => RecordXml("Record", c, display))).ToString();
+        }
+
+        private XElement RecordXml(string name, JObject record, List<JObject> display)
+        {
+            var level = Items("Levels").First(l => (int)l["Id"] == (int)record["LevelId"]);
+            return new XElement(name, new XAttribute("contentId", record["Id"]), new XAttribute("levelId", level["Id"]), new XAttribute("levelGuid", level["Guid"]),
+                new XAttribute("moduleId", level["ModuleId"]), new XAttribute("parentId", 0),
+                display.Where(f => (int)f["LevelId"] == (int)record["LevelId"]).Select(f => FieldXml(f, record["FieldContents"][(string)f["Id"]] as JObject)));
+        }
+
+        private XElement FieldXml(JObject definition, JObject value)
+        {
+            var xml = new XElement("Field", new XAttribute("id", definition["Id"]), new XAttribute("guid", definition["Guid"]), new XAttribute("type", definition["Type"]));
+            var token = value == null ? null : value["Value"];
+            var ids = token is JArray ? token.Select(t => (int)t).ToList() : new List<int>();
+            switch ((int)definition["Type"])
+            {
+                case 4:
+                    var chosen = token is JObject ? token["ValuesListIds"].Select(t => ValuesListValue(v => (int)v["Id"] == (int)t)) : new JObject[0];
+                    xml.Add(new XElement("ListValues", chosen.Select(v => new XElement("ListValue", new XAttribute("id", v["Id"]), new XAttribute("displayName", v["Name"]), (string)v["Name"]))));
+                    break;
+                case 11:
+                case 12:
+                    xml.Add(ids.Where(m_attachments.ContainsKey).Select(id => new XElement("File", new XAttribute("id", id), (string)m_attachments[id]["AttachmentName"])));
+                    break;
+                case 24:
+                    xml.Add(ids.Where(m_content.ContainsKey).Select(id => RecordXml("Subform", m_content[id], Items("Fields").ToList())));
+                    break;
+                default:
+                    xml.Value = value == null ? "" : FieldText(value);
+                    break;
+            }
+            return xml;
+        }
+
+        /// <summary>
+        /// Page 1 holds a Group for each value of the group field among the module's records, with a
+        /// Count aggregate; later pages hold none.
+        /// </summary>
+        private string Statistics(JObject report, int page)
+        {
+            var groupField = (string)report["GroupFieldId"];
+            var groups = page > 1 ? new List<IGrouping<string, JObject>>() : ModuleRecords(new[] { (int)report["Module"] })
+                .GroupBy(c => c["FieldContents"][groupField] is JObject ? FieldText((JObject)c["FieldContents"][groupField]) : "").OrderBy(g => g.Key).ToList();
+            return new XElement("Groups", groups.Select(g => new XElement("Group", new XAttribute("FieldId", groupField), new XAttribute("Value", g.Key),
+                new XElement("Aggregates", new XElement("Aggregate", new XAttribute("FieldId", report["CountFieldId"]), new XAttribute("Count", g.Count())))))).ToString();
+        }
+
+        private string MailMerge(int contentId, JObject template)
+        {
+            if (!m_content.ContainsKey(contentId))
+            {
+                throw new InvalidOperationException("Content record " + contentId + " does not exist");
+            }
+            var text = (string)template["Template"];
+            foreach (var field in FieldTexts(m_content[contentId]))
+            {
+                text = text.Replace("[" + field.Key + "]", field.Value);
+            }
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
         }
 
         #endregion
@@ -429,15 +543,20 @@ namespace ArcherStandIn
             return token == null || token.Type == JTokenType.Null ? "" : token is JValue ? (string)token : token.ToString(Formatting.None);
         }
 
+        private List<KeyValuePair<string, string>> FieldTexts(JObject record)
+        {
+            return ((JObject)record["FieldContents"]).Properties()
+                .Select(p => new KeyValuePair<string, string>((string)Items("Fields").First(f => (string)f["Id"] == p.Name)["Name"], FieldText((JObject)p.Value)))
+                .ToList();
+        }
+
         /// <summary>
         /// Renders a record as the asked type: Csv, Html and Xml as text; Pdf, Rtf and Excel as a plain
         /// text rendering, since no document renderer is rebuilt here.
         /// </summary>
         private string Render(int contentId, string type)
         {
-            var fields = ((JObject)m_content[contentId]["FieldContents"]).Properties()
-                .Select(p => new KeyValuePair<string, string>((string)Items("Fields").First(f => (string)f["Id"] == p.Name)["Name"], FieldText((JObject)p.Value)))
-                .ToList();
+            var fields = FieldTexts(m_content[contentId]);
             switch (type.ToLowerInvariant())
             {
                 case "csv":
