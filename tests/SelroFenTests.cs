@@ -190,7 +190,9 @@ namespace BackEnd.Tests
         {
             var api = m_standIn.SignIn();
             var application = api.GetAllApplications().Single();
-            Assert.Equal("Incidents", (string)application["Name"]);
+            Assert.Equal("Incidents", application.SafeGet("Name"));
+            Assert.Null(application.SafeGet("NoSuchKey"));
+            Assert.Equal(application.ToString(), JArray.Parse(api.GetAllApplications().ToJsonArray()).Single().ToString());
             var applicationGuid = (string)application["Guid"];
             Assert.Equal(70, api.GetApplicationIdByGuid(applicationGuid));
             Assert.Equal(applicationGuid, api.GetApplicationGuidById(70));

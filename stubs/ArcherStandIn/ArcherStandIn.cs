@@ -24,6 +24,8 @@ namespace ArcherStandIn
         private readonly Dictionary<int, JObject> m_content = new Dictionary<int, JObject>();
         private readonly Dictionary<int, JObject> m_attachments = new Dictionary<int, JObject>();
         private readonly Dictionary<string, JObject> m_exports = new Dictionary<string, JObject>();
+        private readonly List<JObject> m_feedRuns = new List<JObject>();
+        private readonly Dictionary<int, JArray> m_feedMessages = new Dictionary<int, JArray>();
         private int m_nextId = 1000;
         private HttpListener m_listener;
 
@@ -189,6 +191,14 @@ namespace ArcherStandIn
                     m_attachments[attachmentId] = new JObject { { "AttachmentName", ParseBody(body)["AttachmentName"] }, { "AttachmentBytes", ParseBody(body)["AttachmentBytes"] } };
                     return Success(new JObject { { "Id", attachmentId } });
             }
+            if (parts[0] == "system" && (parts[1] == "user" || parts[1] == "userpassword" || parts[1] == "usercontact"))
+            {
+                return Users(verb, parent, hasId ? id : -1, body);
+            }
+            if (parts[0] == "datafeed")
+            {
+                return DataFeeds(parent, id, body, token);
+            }
             if (read && hasId)
             {
                 switch (parent)
@@ -234,7 +244,142 @@ namespace ArcherStandIn
             }
             var token = Guid.NewGuid().ToString("N");
             m_sessions[token] = (int)user["Id"];
+            user["LastLoginDate"] = DateTime.UtcNow.ToString("s");
             return Success(new JObject { { "SessionToken", token }, { "UserId", user["Id"] }, { "UserConfig", new JObject { { "TimeZoneId", "UTC" }, { "LanguageId", 1 } } } });
+        }
+
+        private static JObject PublicUser(JObject user)
+        {
+            return new JObject(user.Properties().Where(p => p.Name != "Password" && p.Name != "Groups" && p.Name != "Contacts"));
+        }
+
+        /// <summary>
+        /// Users, their status, passwords, groups and contacts. A read with an OData body answers all
+        /// users: the OData query is not applied.
+        /// </summary>
+        private JToken Users(string verb, string parent, int id, string body)
+        {
+            var request = body.Trim() == "" ? new JObject() : ParseBody(body);
+            var userId = parent == "system/userpassword" ? (int?)request["UserId"] ?? -1 : id;
+            var user = User(userId);
+            var users = (JArray)m_data["Users"];
+            if (verb == "POST" && parent == "system/user")
+            {
+                var created = (JObject)request["User"];
+                if (created == null || string.IsNullOrEmpty((string)created["UserName"]) || Items("Users").Any(u => string.Equals((string)u["UserName"], (string)created["UserName"], StringComparison.OrdinalIgnoreCase)))
+                {
+                    return Refusal("A user needs a UserName of its own");
+                }
+                created = (JObject)created.DeepClone();
+                created["Id"] = m_nextId++;
+                created["Password"] = request["Password"];
+                created["AccountStatus"] = created["AccountStatus"] ?? 1;
+                created["Groups"] = created["Groups"] ?? new JArray();
+                created["Contacts"] = created["Contacts"] ?? new JArray();
+                users.Add(created);
+                return Success(new JObject { { "Id", created["Id"] } });
+            }
+            if (verb == "GET" && parent == "system/user/group")
+            {
+                return Items("Groups").Any(g => (int)g["Id"] == id) ? (JToken)SuccessEach(Items("Users").Where(u => u["Groups"].Any(g => (int)g == id)).Select(PublicUser)) : Refusal("Group " + id + " does not exist");
+            }
+            if (verb == "GET" && parent == "system/user" && id == -1)
+            {
+                return SuccessEach(Items("Users").Select(PublicUser));
+            }
+            if (user == null)
+            {
+                return Refusal("User " + userId + " does not exist");
+            }
+            switch (verb + " " + parent)
+            {
+                case "GET system/user":
+                    return Success(PublicUser(user));
+                case "PUT system/user":
+                    foreach (var property in ((JObject)request["User"] ?? request).Properties().Where(p => p.Name != "Id" && p.Name != "Password"))
+                    {
+                        user[property.Name] = property.Value.DeepClone();
+                    }
+                    return Success(new JObject { { "Id", id } });
+                case "DELETE system/user":
+                    users.Remove(user);
+                    foreach (var session in m_sessions.Where(s => s.Value == id).ToList())
+                    {
+                        m_sessions.Remove(session.Key);
+                    }
+                    return Success(id);
+                case "POST system/user/status/active":
+                case "POST system/user/status/inactive":
+                    user["AccountStatus"] = parent.EndsWith("inactive") ? 2 : 1;
+                    return Success(new JObject { { "Id", id } });
+                case "PUT system/userpassword":
+                    user["Password"] = request["NewPassword"];
+                    return Success(true);
+                case "GET system/usercontact":
+                    return SuccessEach(user["Contacts"]);
+            }
+            throw new KeyNotFoundException("No such resource: " + verb + " " + parent);
+        }
+
+        /// <summary>
+        /// A feed run creates a record in the feed's level for each of its source rows, and keeps its
+        /// history and a message for each row.
+        /// </summary>
+        private JToken DataFeeds(string parent, int id, string body, string token)
+        {
+            var request = body.Trim() == "" ? new JObject() : ParseBody(body);
+            var feedId = (int?)request["DataFeedId"];
+            var runs = m_feedRuns.Where(r => feedId == null || (int)r["DataFeedId"] == feedId);
+            switch (parent)
+            {
+                case "datafeed/execution":
+                    var feed = Items("DataFeeds").FirstOrDefault(f => string.Equals((string)f["Guid"], (string)request["DataFeedGuid"], StringComparison.OrdinalIgnoreCase));
+                    return feed == null ? Refusal("Data feed " + request["DataFeedGuid"] + " does not exist") : Success(RunFeed(feed, token));
+                case "datafeed/history":
+                    return SuccessEach(runs);
+                case "datafeed/history/recent":
+                    return SuccessEach(runs.GroupBy(r => (int)r["DataFeedId"]).Select(g => g.Last()));
+                case "datafeed/historymessage":
+                    return m_feedMessages.ContainsKey(id) ? (JToken)SuccessEach(m_feedMessages[id]) : Refusal("Data feed history " + id + " does not exist");
+            }
+            throw new KeyNotFoundException("No such resource: " + parent);
+        }
+
+        private int RunFeed(JObject feed, string token)
+        {
+            var start = DateTime.UtcNow.ToString("s");
+            var user = User(m_sessions[token]);
+            var runId = m_nextId++;
+            var messages = new JArray();
+            var row = 0;
+            foreach (JObject source in feed["SourceRows"])
+            {
+                row++;
+                var fields = new JObject(source.Properties().Select(p => new JProperty(p.Name, new JObject { { "Value", p.Value } })));
+                var saved = (JObject)SaveContent("POST", new JObject { { "Content", new JObject { { "LevelId", feed["LevelId"] }, { "FieldContents", fields } } } }, token);
+                var ok = (bool)saved["IsSuccessful"];
+                messages.Add(new JObject
+                {
+                    { "Id", m_nextId++ }, { "DatafeedHistoryId", runId },
+                    { "DatafeedMessage", ok ? "Record created" : (string)saved["ValidationMessages"][0]["Description"] },
+                    { "DatafeedMessageId", ok ? "RecordCreated" : "RecordFailed" },
+                    { "DatafeedMessageParameters", ok ? (string)saved["RequestedObject"]["Id"] : "" },
+                    { "LocationMessage", "Source row " + row }, { "LocationMessageId", "SourceRow" }, { "LocationMessageParameters", row.ToString() },
+                    { "Row", row }, { "SeverityLevel", ok ? 1 : 3 },
+                    { "UpdateDate", DateTime.UtcNow.ToString("s") }, { "UpdateLoginId", user["Id"] }, { "UpdateLoginName", user["UserName"] }
+                });
+            }
+            var failed = messages.Count(m => (int)m["SeverityLevel"] == 3);
+            Func<int, int, JObject> counts = (created, failures) => new JObject { { "Created", created }, { "Updated", 0 }, { "Deleted", 0 }, { "Failed", failures } };
+            m_feedRuns.Add(new JObject
+            {
+                { "Id", runId }, { "DataFeedId", feed["Id"] }, { "JobId", Guid.NewGuid().ToString() }, { "WasManuallyStarted", true },
+                { "StartTime", start }, { "EndTime", DateTime.UtcNow.ToString("s") }, { "Status", failed == 0 ? 2 : 3 }, { "SourceRecordsProcessed", row },
+                { "TargetRecords", counts(row - failed, failed) }, { "ChildRecords", counts(0, 0) }, { "SubFormRecords", counts(0, 0) },
+                { "UpdateDate", DateTime.UtcNow.ToString("s") }, { "UpdateLoginId", user["Id"] }, { "UpdateLoginName", user["UserName"] }
+            });
+            m_feedMessages[runId] = messages;
+            return runId;
         }
 
         private JObject UpdateInformation(string createDate, int createLogin, string updateDate, int updateLogin)
