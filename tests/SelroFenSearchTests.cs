@@ -66,7 +66,7 @@ namespace BackEnd.Tests
                 Assert.Equal(2, first.Elements("Record").Count());
                 Assert.Empty(api.ExecuteSearch(options, 3).Elements("Record"));
                 Assert.Equal(3, api.ExecuteSearchAll(options, 0).Elements("Record").Count());
-                Assert.Equal(1, api.ExecuteSearchAll(options, 1).Elements("Record").Count());
+                Assert.Single(api.ExecuteSearchAll(options, 1).Elements("Record"));
                 Assert.Equal(2, api.GetAllSearchReportRecords(options, 2).Count);
 
                 var records = api.GetAllReportRecords(ReportGuid, 0);
