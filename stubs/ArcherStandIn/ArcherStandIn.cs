@@ -127,9 +127,9 @@ namespace ArcherStandIn
                     }
                 }
             }
-            catch (KeyNotFoundException ex)
+            catch (Exception ex)
             {
-                status = 404;
+                status = ex is KeyNotFoundException ? 404 : 500;
                 answer = ex.Message;
             }
             var bytes = Encoding.UTF8.GetBytes(answer);
@@ -187,8 +187,9 @@ namespace ArcherStandIn
                 case "content/deleteselections":
                     return DeleteContent(JArray.Parse(body));
                 case "content/attachment":
+                    var attachment = ParseBody(body);
                     var attachmentId = m_nextId++;
-                    m_attachments[attachmentId] = new JObject { { "AttachmentName", ParseBody(body)["AttachmentName"] }, { "AttachmentBytes", ParseBody(body)["AttachmentBytes"] } };
+                    m_attachments[attachmentId] = new JObject { { "AttachmentName", attachment["AttachmentName"] }, { "AttachmentBytes", attachment["AttachmentBytes"] } };
                     return Success(new JObject { { "Id", attachmentId } });
             }
             if (parts[0] == "system" && (parts[1] == "user" || parts[1] == "userpassword" || parts[1] == "usercontact"))
@@ -405,6 +406,7 @@ namespace ArcherStandIn
                 {
                     return Refusal("Content record " + id + " does not exist in level " + levelId);
                 }
+                record = (JObject)record.DeepClone();
                 record["Version"] = (int)record["Version"] + 1;
                 record["LastUpdated"] = now;
                 record["UpdateInformation"]["UpdateDate"] = now;
