@@ -157,6 +157,13 @@ namespace BackEnd.Tests
             Assert.Equal(token, (string)saved["Authenticated_SessionToken"]);
             Assert.True((bool)saved["GuidStoreLoaded"]);
             Assert.Throws<Exception>(() => tool.Taacl.SaveCredentials("apiuser", StandInFixture.Password));
+
+            // A second start reads the saved state: the session is validated and the metadata is not synced again.
+            var log = TestSupport.CaptureLog(NLog.LogLevel.Trace);
+            var again = new StandInTool();
+            Assert.Contains(log.Logs, l => l.Contains("Validating existing session"));
+            Assert.DoesNotContain(log.Logs, l => l.Contains("Exception encountered validating") || l.Contains("Syncing Guids"));
+            Assert.Equal(70, again.Taacl.GetApplicationIdByLevelId(71));
         }
 
         [Fact]
