@@ -680,8 +680,7 @@ namespace ArcherStandIn
             var token = value["Value"] ?? value["IpAddressBytes"];
             if (token is JObject && token["ValuesListIds"] != null)
             {
-                var values = m_data["ValuesLists"].SelectMany(l => l["Values"]).ToList();
-                return string.Join("; ", token["ValuesListIds"].Select(v => (string)values.First(x => (int)x["Id"] == (int)v)["Name"]));
+                return string.Join("; ", token["ValuesListIds"].Select(v => (string)ValuesListValue(x => (int)x["Id"] == (int)v)["Name"]));
             }
             if (token is JArray)
             {
