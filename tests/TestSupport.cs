@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -24,11 +23,6 @@ namespace BackEnd.Tests
             config.AddRule(minLevel, LogLevel.Fatal, target);
             LogManager.Configuration = config;
             return target;
-        }
-
-        public static bool WaitForLog(MemoryTarget target, string text)
-        {
-            return WaitUntil(() => target.Logs.ToArray().Any(l => l.Contains(text)));
         }
 
         public static bool WaitUntil(Func<bool> condition, int timeoutMs = 10000)
