@@ -103,7 +103,7 @@ namespace BackEnd.Tests
                 Assert.Throws<Exception>(() => api.ApplicationKeywordSearch("00000000-0000-0000-0000-000000000000", new List<string>(), "printer", 0));
 
                 var groups = api.GetAllReportGroups("302", 0);
-                Assert.Equal(new[] { 1, 2 }, groups.Select(g => g.Aggregates.Single().Count));
+                Assert.Equal(new[] { "Closed 1", "Open 2" }, groups.Select(g => g.Value + " " + g.Aggregates.Single().Count));
                 Assert.All(groups, g => Assert.Equal(105, g.FieldId));
                 Assert.Equal(101, groups[0].Aggregates[0].FieldId);
                 Assert.Equal(AggregateType.Count, groups[0].Aggregates[0].AggregateType);

@@ -513,6 +513,7 @@ namespace EVREREN.Integration.SelroFen
             var reportGroup = new ArcherReportGroup();
             if (xmlReportGroup.IsAttributeNullOrEmpty("FieldId")) { return null; }
             reportGroup.FieldId = int.Parse(xmlReportGroup.Attribute("FieldId").Value);
+            reportGroup.Value = xmlReportGroup.Attribute("Value")?.Value;
 
             if (xmlReportGroup.Element("Group") != null)
             {
