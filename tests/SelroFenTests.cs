@@ -273,6 +273,11 @@ namespace BackEnd.Tests
             Assert.Equal("10.1.2.3", read.GetFieldById(114).Value);
             Assert.Equal("Printer on fire", (string)read.ToJSON()["Fields"].First(f => (int)f["Id"] == 102)["Value"]);
 
+            read.GetFieldById(102).Value = "Printer fire out";
+            api.CreateUpdateContentRecords(new List<ArcherRecord> { read });
+            Assert.False(read.APIFailure, read.APIErrorMessage);
+            Assert.Equal("Printer fire out", api.GetContentRecords(new List<int> { incident.ContentId }).Single().GetFieldById(102).Value);
+
             var deleted = api.BulkDeleteContent(new List<int> { related.ContentId, note.ContentId });
             Assert.Equal(2, deleted.Count);
             var gone = api.GetContentRecords(new List<int> { note.ContentId }).Single();

@@ -429,7 +429,7 @@ namespace ArcherStandIn
                 }
             }
             var fieldContents = (JObject)content["FieldContents"] ?? new JObject();
-            foreach (var property in fieldContents.Properties())
+            foreach (var property in fieldContents.Properties().Where(p => p.Value.Type != JTokenType.Null))
             {
                 var field = Items("Fields").FirstOrDefault(f => (string)f["Id"] == property.Name && (int)f["LevelId"] == levelId);
                 if (field == null)
