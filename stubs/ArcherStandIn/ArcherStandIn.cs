@@ -246,7 +246,7 @@ namespace ArcherStandIn
             var token = Guid.NewGuid().ToString("N");
             m_sessions[token] = (int)user["Id"];
             user["LastLoginDate"] = DateTime.UtcNow.ToString("s");
-            return Success(new JObject { { "SessionToken", token }, { "UserId", user["Id"] }, { "UserConfig", new JObject { { "TimeZoneId", "UTC" }, { "LanguageId", 1 } } } });
+            return Success(new JObject { { "SessionToken", token }, { "UserId", user["Id"] }, { "UserConfig", new JObject(user.Properties().Where(p => p.Name == "TimeZoneId" || p.Name == "LanguageId")) } });
         }
 
         private static JObject PublicUser(JObject user)
