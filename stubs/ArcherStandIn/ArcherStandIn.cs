@@ -575,7 +575,7 @@ namespace ArcherStandIn
             var keywords = ((string)criteria.Element("Keywords") ?? "").Trim();
             var pageSize = (int?)options.Element("PageSize") ?? 50;
             var display = options.Elements("DisplayFields").Elements("DisplayField")
-                .Select(d => Items("Fields").First(f => (string)f["Id"] == d.Value.Trim() || string.Equals((string)f["Guid"], d.Value.Trim(), StringComparison.OrdinalIgnoreCase))).ToList();
+                .Select(d => Find("Fields", d.Value.Trim())).ToList();
             var matches = ModuleRecords(modules)
                 .Where(c => keywords == "" || FieldTexts(c).Any(t => t.Value.IndexOf(keywords, StringComparison.OrdinalIgnoreCase) >= 0)).ToList();
             return new XElement("Records", new XAttribute("count", matches.Count),
