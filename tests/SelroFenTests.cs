@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
 using System.Text;
 using EVREREN.Integration.SelroFen;
 using EVREREN.Integration.SelroFen.Models;
@@ -190,6 +192,19 @@ namespace BackEnd.Tests
             var api = new ArcherAPI(m_standIn.BaseUrl, "StandIn", StandInFixture.NewFolder());
             var refused = Assert.Throws<Exception>(() => api.Authenticate("apiuser", "wrong password"));
             Assert.StartsWith("Archer Authentication Failed", refused.Message);
+        }
+
+        [Fact]
+        public void CertificatesAreCheckedByDefaultAndOnlyTheArcherHostIsExemptWhenValidationIsOff()
+        {
+            ServicePointManager.ServerCertificateValidationCallback = null;
+            new ArcherAPI(m_standIn.BaseUrl, "StandIn", StandInFixture.NewFolder());
+            Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
+
+            new ArcherAPI(m_standIn.BaseUrl, "StandIn", StandInFixture.NewFolder(), null, false);
+            var check = ServicePointManager.ServerCertificateValidationCallback;
+            Assert.True(check(WebRequest.Create(m_standIn.BaseUrl.Replace("http:", "https:")), null, null, SslPolicyErrors.RemoteCertificateChainErrors));
+            Assert.False(check(WebRequest.Create("https://elsewhere.example/"), null, null, SslPolicyErrors.RemoteCertificateChainErrors));
         }
 
         [Fact]

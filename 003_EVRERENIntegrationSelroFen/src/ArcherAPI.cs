@@ -66,7 +66,7 @@ namespace EVREREN.Integration.SelroFen
 
         private JObject PersistentConfigVars;
 
-        public ArcherAPI( string InstanceUrl, string InstanceName, string SaveFileLocation, string SaveFilePassphrase = null, bool SSLValidation = false, int httpTimeout = HTTP_TIMEOUT_MILLISECONDS_DEFAULT)
+        public ArcherAPI( string InstanceUrl, string InstanceName, string SaveFileLocation, string SaveFilePassphrase = null, bool SSLValidation = true, int httpTimeout = HTTP_TIMEOUT_MILLISECONDS_DEFAULT)
         {
             //initialize member variables
             ArcherBaseUrl = string.Empty;

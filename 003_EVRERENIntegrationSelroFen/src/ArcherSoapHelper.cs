@@ -1,8 +1,10 @@
 using System;
 using EVREREN.Integration.Common.Utility;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Xml.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Text;
 using EVREREN.Integration.Common.Extensions;
 using EVREREN.Integration.SelroFen.Models;
@@ -26,7 +28,9 @@ namespace EVREREN.Integration.SelroFen
 
             if (!m_aapi.SSLValidation)
             {
-                ServicePointManager.ServerCertificateValidationCallback += (sender, cert, chain, sslPolicyErrors) => true;
+                // Certificate errors are overlooked for the Archer host alone.
+                ServicePointManager.ServerCertificateValidationCallback += (sender, cert, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None
+                    || (sender is HttpWebRequest request && string.Equals(request.RequestUri.Host, new Uri(m_aapi.ArcherBaseUrl).Host, StringComparison.OrdinalIgnoreCase));
             }
 
             m_soapCLient = new HttpClient(new HttpClientHandler { UseCookies = false });
