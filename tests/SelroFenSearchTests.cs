@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -96,14 +97,16 @@ namespace BackEnd.Tests
             using (var standIn = StandInFixture.Fresh())
             {
                 var api = standIn.SignIn();
-                var created = CreateIncidents(api, "Printer on fire", "Disk full closed", "Printer jam");
+                var created = CreateIncidents(api, "Printer on fire", "Disk full closed", "Printer jammed");
 
                 var found = api.ApplicationKeywordSearch("6c8e3d2a-1f4b-4b8e-9a51-0d7f2e3c4a01", new List<string> { StandInFixture.TitleGuid }, "printer", 0);
-                Assert.Equal(new[] { "Printer on fire", "Printer jam" }, found.Select(r => r.GetFieldByGuid(StandInFixture.TitleGuid).Value));
+                Assert.Equal(new[] { "Printer on fire", "Printer jammed" }, found.Select(r => r.GetFieldByGuid(StandInFixture.TitleGuid).Value));
                 Assert.Throws<Exception>(() => api.ApplicationKeywordSearch("00000000-0000-0000-0000-000000000000", new List<string>(), "printer", 0));
 
                 var groups = api.GetAllReportGroups("302", 0);
-                Assert.Equal(new[] { "Closed 1", "Open 2" }, groups.Select(g => g.Value + " " + g.Aggregates.Single().Count));
+                Assert.Equal(new[] { "Closed 1", "Open 2" }, groups.Select(g => g.Value + " " + g.Aggregates.First().Count));
+                // The Open scores are 15 and 14, so their average has a fraction.
+                Assert.Equal(new[] { "16", "14.5" }, groups.Select(g => g.Aggregates.Single(a => a.FieldId == 103).Average.ToString(CultureInfo.InvariantCulture)));
                 Assert.All(groups, g => Assert.Equal(105, g.FieldId));
                 Assert.Equal(101, groups[0].Aggregates[0].FieldId);
                 Assert.Equal(AggregateType.Count, groups[0].Aggregates[0].AggregateType);

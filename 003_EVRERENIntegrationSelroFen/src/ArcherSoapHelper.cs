@@ -183,7 +183,7 @@ namespace EVREREN.Integration.SelroFen
             XmlRequest = XmlRequest.Replace("%pageNumber%", pageNumber.ToString());
 
             var StringXML = Archer_SOAP_Post_Unescape(SOAP_SEARCH_PATH, "ExecuteStatisticSearchByReport", XmlRequest);
-            return String_To_XElement(StringXML);
+            return String_To_XElement(StringXML) ?? new XElement("Groups");
         }
 
         private XElement SearchRecordsByReport(string ReportIdOrGuid, int PageNumber)
@@ -199,7 +199,7 @@ namespace EVREREN.Integration.SelroFen
             XmlRequest = XmlRequest.Replace("%pageNumber%", PageNumber.ToString());
 
             var StringXML = Archer_SOAP_Post_Unescape(SOAP_SEARCH_PATH, "SearchRecordsByReport", XmlRequest);
-            return String_To_XElement(StringXML);
+            return String_To_XElement(StringXML) ?? new XElement("Records");
         }
 
         public XElement ExecuteSearch(string SearchXML, int PageNumber)
@@ -216,7 +216,7 @@ namespace EVREREN.Integration.SelroFen
 
             var StringXML = Archer_SOAP_Post_Unescape(SOAP_SEARCH_PATH, "ExecuteSearch", XmlRequest);
 
-            return String_To_XElement(StringXML);
+            return String_To_XElement(StringXML) ?? new XElement("Records");
         }
 
         private XElement GetValuesListValueById(int ValueId)
@@ -282,7 +282,7 @@ namespace EVREREN.Integration.SelroFen
             foreach (var xmlReportGroup in reportGroups.Elements("Group"))
             {
                 var generateArcherReportGroup = GenerateArcherReportGroupFromXmlGroup(xmlReportGroup);
-                Groups.Add(generateArcherReportGroup);
+                if (generateArcherReportGroup != null) { Groups.Add(generateArcherReportGroup); }
             }
 
             return Groups;
@@ -554,7 +554,7 @@ namespace EVREREN.Integration.SelroFen
 
             if (!aggregate.IsAttributeNullOrEmpty("Average"))
             {
-                reportAggregate.Average = int.Parse(aggregate.Attribute("Average").Value);
+                reportAggregate.Average = decimal.Parse(aggregate.Attribute("Average").Value, CultureInfo.InvariantCulture);
                 reportAggregate.AggregateType = AggregateType.Average;
             }
 
@@ -580,7 +580,7 @@ namespace EVREREN.Integration.SelroFen
 
             if (!aggregate.IsAttributeNullOrEmpty("Median"))
             {
-                reportAggregate.Median = int.Parse(aggregate.Attribute("Median").Value);
+                reportAggregate.Median = decimal.Parse(aggregate.Attribute("Median").Value, CultureInfo.InvariantCulture);
                 reportAggregate.AggregateType = AggregateType.Median;
             }
 

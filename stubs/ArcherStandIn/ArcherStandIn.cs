@@ -566,7 +566,8 @@ namespace ArcherStandIn
 
         /// <summary>
         /// Runs a SearchReport: its modules, keywords (matched against every field's text), display
-        /// fields and page size. Filter conditions are not applied.
+        /// fields and page size. Filter conditions are not applied. A page that holds no record answers
+        /// an empty result.
         /// </summary>
         private string Search(XElement options, int page)
         {
@@ -578,8 +579,8 @@ namespace ArcherStandIn
                 .Select(d => Find("Fields", d.Value.Trim())).ToList();
             var matches = ModuleRecords(modules)
                 .Where(c => keywords == "" || FieldTexts(c).Any(t => t.Value.IndexOf(keywords, StringComparison.OrdinalIgnoreCase) >= 0)).ToList();
-            return new XElement("Records", new XAttribute("count", matches.Count),
-                matches.Skip((page - 1) * pageSize).Take(pageSize).Select(c => RecordXml("Record", c, display))).ToString();
+            var onPage = matches.Skip((page - 1) * pageSize).Take(pageSize).ToList();
+            return onPage.Count == 0 ? "" : new XElement("Records", new XAttribute("count", matches.Count), onPage.Select(c => RecordXml("Record", c, display))).ToString();
         }
 
         private XElement RecordXml(string name, JObject record, List<JObject> display)
@@ -617,15 +618,19 @@ namespace ArcherStandIn
 
         /// <summary>
         /// Page 1 holds a Group for each value of the group field among the module's records, with a
-        /// Count aggregate; later pages hold none.
+        /// Count aggregate and, where the report names one, an Average aggregate; later pages answer an
+        /// empty result.
         /// </summary>
         private string Statistics(JObject report, int page)
         {
             var groupField = (string)report["GroupFieldId"];
             var groups = page > 1 ? new List<IGrouping<string, JObject>>() : ModuleRecords(new[] { (int)report["Module"] })
                 .GroupBy(c => c["FieldContents"][groupField] is JObject ? FieldText((JObject)c["FieldContents"][groupField]) : "").OrderBy(g => g.Key).ToList();
-            return new XElement("Groups", groups.Select(g => new XElement("Group", new XAttribute("FieldId", groupField), new XAttribute("Value", g.Key),
-                new XElement("Aggregates", new XElement("Aggregate", new XAttribute("FieldId", report["CountFieldId"]), new XAttribute("Count", g.Count())))))).ToString();
+            var averageField = (string)report["AverageFieldId"];
+            return groups.Count == 0 ? "" : new XElement("Groups", groups.Select(g => new XElement("Group", new XAttribute("FieldId", groupField), new XAttribute("Value", g.Key),
+                new XElement("Aggregates", new XElement("Aggregate", new XAttribute("FieldId", report["CountFieldId"]), new XAttribute("Count", g.Count())),
+                    averageField == null ? null : new XElement("Aggregate", new XAttribute("FieldId", averageField),
+                        new XAttribute("Average", g.Select(c => c["FieldContents"][averageField]?["Value"]).Where(v => v != null && v.Type != JTokenType.Null).Select(v => (decimal)v).DefaultIfEmpty().Average())))))).ToString();
         }
 
         private string MailMerge(int contentId, JObject template)

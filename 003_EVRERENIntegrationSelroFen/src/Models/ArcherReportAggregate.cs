@@ -14,8 +14,8 @@ namespace EVREREN.Integration.SelroFen.Models
     public string APIErrorMessage { get; set; } = string.Empty;
     public int FieldId { get; set; }
     public int Count { get; set; }
-    public int Average { get; set; }
-    public int Median { get; set; }
+    public decimal Average { get; set; }
+    public decimal Median { get; set; }
     public int Mode { get; set; }
     public int Sum { get; set; }
     public int MinimumInt { get; set; }
