@@ -255,7 +255,7 @@ namespace BackEnd.Tests
             Assert.False(note.APIFailure, note.APIErrorMessage);
 
             var update = new ArcherRecord(incident.ContentId) { LevelId = 71 };
-            update.AddField(Field(ArcherFieldType.Numeric, 103, "9"));
+            update.AddField(Field(ArcherFieldType.Numeric, 103, "9.5"));
             update.AddField(Field(ArcherFieldType.Date, 104, "2026-12-31T00:00:00"));
             update.AddField(Field(ArcherFieldType.ValuesList, 105, "", new ArcherValuesListValue("5e2d7c1b-3a4f-4e6d-9b8a-000000000602")));
             update.AddField(Field(ArcherFieldType.CrossReference, 106, "", new ArcherCrossReferenceRecord(related.ContentId)));
@@ -274,7 +274,7 @@ namespace BackEnd.Tests
             Assert.Equal("6c8e3d2a-1f4b-4b8e-9a51-0d7f2e3c4a01", read.ApplicationGuid);
             Assert.Equal(incident.ContentId.ToString(), read.GetFieldById(101).Value);
             Assert.Equal("Printer on fire", read.GetFieldByGuid(StandInFixture.TitleGuid).Value);
-            Assert.Equal("9", read.GetFieldById(103).Value);
+            Assert.Equal("9.5", read.GetFieldById(103).Value);
             var status = read.GetFieldById(105).GetSelectedItems().Single();
             Assert.Equal(602, status.Id);
             Assert.Equal("5e2d7c1b-3a4f-4e6d-9b8a-000000000602", status.Guid);

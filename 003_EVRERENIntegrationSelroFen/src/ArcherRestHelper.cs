@@ -103,8 +103,11 @@ namespace EVREREN.Integration.SelroFen
             }
 
             string resource = m_aapi.ArcherBaseUrl + Path;
-            HttpResponseMessage archerResponse = client.GetAsync(resource).Result;
-            return REST_Handle_HTTP_Response(archerResponse);
+            using (client)
+            {
+                HttpResponseMessage archerResponse = client.GetAsync(resource).Result;
+                return REST_Handle_HTTP_Response(archerResponse);
+            }
         }
 
         private String HTTP_Post_Call(String Path, String PostData, Dictionary<string, string> Headers)
@@ -125,8 +128,11 @@ namespace EVREREN.Integration.SelroFen
 
             string resource = m_aapi.ArcherBaseUrl + Path;
             StringContent content = new StringContent(PostData, Encoding.UTF8, "application/x-www-form-urlencoded");
-            HttpResponseMessage archerResponse = client.PostAsync(resource, content).Result;
-            return REST_Handle_HTTP_Response(archerResponse);
+            using (client)
+            {
+                HttpResponseMessage archerResponse = client.PostAsync(resource, content).Result;
+                return REST_Handle_HTTP_Response(archerResponse);
+            }
         }
 
         private String REST_Put_Sync(String CallPath, JObject RequestBody, bool GetOverride) {
@@ -906,7 +912,7 @@ namespace EVREREN.Integration.SelroFen
         private JObject _BuildArcherRecordJson(ArcherRecord record)
         {
             JObject RecordContainer = new JObject { new JProperty("LevelId", record.LevelId),
-                                                    new JProperty("FieldContents", new JObject { record.GetFields().Select(field => new JProperty(field.Id.ToString(),this._BuildArcherFieldJson(field))) })
+                                                    new JProperty("FieldContents", new JObject { record.GetFields().Select(field => new JProperty(field.Id.ToString(),this._BuildArcherFieldJson(field))).Where(property => property.Value.Type != JTokenType.Null) })
             };
 
             // If this is an update we must add the contentId for the row being updated
@@ -930,7 +936,7 @@ namespace EVREREN.Integration.SelroFen
             }
             else if (field.Type == ArcherFieldType.Numeric) {
                 try {
-                    ArcherFieldJson.Add(new JProperty("Value", int.Parse(field.Value)));
+                    ArcherFieldJson.Add(new JProperty("Value", decimal.Parse(field.Value, System.Globalization.CultureInfo.InvariantCulture)));
                 }
                 catch (Exception) {
                     ArcherFieldJson.Add(new JProperty("Value", null));
