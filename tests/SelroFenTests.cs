@@ -129,6 +129,8 @@ namespace BackEnd.Tests
             Assert.Throws<ConfigurationErrorsException>(() => ConfigHelper.SafeLoadConfigStringValue("missing", true));
             Assert.False(ConfigHelper.SafeLoadConfigBoolValue("useSslValidation", true));
             Assert.False(ConfigHelper.SafeLoadConfigBoolValue("missing", false));
+            Assert.False(ConfigHelper.SafeLoadConfigBoolValue("archerInstance", false));
+            Assert.Throws<ConfigurationErrorsException>(() => ConfigHelper.SafeLoadConfigBoolValue("archerInstance", true));
             Assert.Equal(20000, ConfigHelper.SafeLoadConfigIntValue("httpTimeoutMilliseconds", false, 30000));
             Assert.Equal(30000, ConfigHelper.SafeLoadConfigIntValue("missing", false, 30000));
             Assert.Throws<ConfigurationErrorsException>(() => ConfigHelper.SafeLoadConfigIntValue("archerInstance", true));

@@ -188,9 +188,20 @@ namespace EVREREN.Integration.SelroFen
         resultString = "false";
       }
 
-      // bool.Parse accepts only "true" or "false", case-insensitively. Any other text throws
-      // FormatException, even when isFailureFatal is false.
-      return bool.Parse(resultString);
+      // bool.TryParse accepts only "true" or "false", case-insensitively. Any other text is false,
+      // or throws when the failure is fatal.
+      bool result;
+      if (bool.TryParse(resultString, out result) == false)
+      {
+        string error = "A bool was expected for appSettings key \"" + key + "\" but " + resultString + " was received. Please confirm that the value in the config file is true or false.";
+        if (isFailureFatal)
+        {
+          EVRERENLogger.Error(error);
+          throw new ConfigurationErrorsException(error);
+        }
+        EVRERENLogger.Warn(error);
+      }
+      return result;
     }
 
     public static DateTime SafeLoadConfigDateTimeValue(string key, bool isFailureFatal, DateTime defaultValue)
@@ -230,8 +241,8 @@ namespace EVREREN.Integration.SelroFen
     public static int SafeLoadConfigIntValue(string key, bool isFailureFatal, int defaultValue)
     {
       int theInt = SafeLoadConfigIntValue(key, isFailureFatal);
-      // -1 means "not set", so a configured -1 is also replaced by the default. A non-numeric
-      // value parses to 0, not -1, and is returned as 0.
+      // -1 means "not set", so a configured -1 is also replaced by the default, and so is a
+      // non-numeric value.
       if (theInt == -1)
       {
         theInt = defaultValue;
@@ -254,6 +265,7 @@ namespace EVREREN.Integration.SelroFen
             throw new ConfigurationErrorsException(error);
           }
           EVRERENLogger.Warn(error);
+          theInt = -1;
         }
       }
 

@@ -83,7 +83,7 @@ namespace EVREREN.Integration.SelroFen.Models
        
         [CsvOutput(false)] public bool ForcePasswordChange { get; set; }
 
-        [CsvOutput(false)] public string DistinguishedName { get; set; }
+        [CsvOutput(true)] public string DistinguishedName { get; set; }
        
         [CsvOutput(false)] public int Type { get; set; }
        
