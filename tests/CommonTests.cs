@@ -98,6 +98,11 @@ namespace BackEnd.Tests
             Assert.False(Utility.IsIpExternal("127.0.0.1"));
             Assert.False(Utility.IsIpExternal(""));
             Assert.True(Utility.IsIpExternal("8.8.4.4"));
+            Assert.False(Utility.IsIpExternal("172.16.0.9"));
+            Assert.False(Utility.IsIpExternal("192.168.1.1"));
+            Assert.False(Utility.IsIpExternal("127.0.0.2"));
+            Assert.True(Utility.IsIpExternal("172.32.0.9"));
+            Assert.True(Utility.IsIpExternal("192.0.2.1"));
             Assert.Equal(new DateTime(2001, 9, 9, 1, 46, 40, DateTimeKind.Utc), Utility.DateFromTimestamp(1000000000));
             Assert.Equal("dXNlcjpwYXNz", Utility.Base64EncodeString("user:pass"));
             var today = DateTime.Today;

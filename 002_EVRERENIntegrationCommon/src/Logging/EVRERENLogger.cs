@@ -15,9 +15,10 @@ namespace EVREREN.Integration.Common.Logging
         private static string GetCallerName()
         {
             StackTrace trace = new StackTrace();
-            if (trace.FrameCount > 1)
+            // Frames 1 and 2 are this class's own helper and public method; frame 3 is the caller.
+            if (trace.FrameCount > 3)
             {
-                return trace.GetFrame(1).GetMethod().ReflectedType.FullName;
+                return trace.GetFrame(3).GetMethod().ReflectedType.FullName;
             }
             return trace.GetFrame(0).GetMethod().ReflectedType.FullName;
         }

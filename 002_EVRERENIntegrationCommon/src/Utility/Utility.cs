@@ -19,11 +19,12 @@ namespace EVREREN.Integration.Common.Utility
 
             var external = true;
             var octets = ipAddress.Split('.');
+            int second;
 
-            if ((octets[0] == "192") ||
-                (octets[0] == "172") ||
+            if ((octets[0] == "192" && octets.Length > 1 && octets[1] == "168") ||
+                (octets[0] == "172" && octets.Length > 1 && int.TryParse(octets[1], out second) && second >= 16 && second <= 31) ||
                 (octets[0] == "10") ||
-                (ipAddress == "127.0.0.1"))
+                (octets[0] == "127"))
             {
                 external = false;
             }
@@ -44,7 +45,7 @@ namespace EVREREN.Integration.Common.Utility
         /// </summary>
         public static string Base64EncodeString(string inputString)
         {
-            return Convert.ToBase64String(Encoding.ASCII.GetBytes(inputString));
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(inputString));
         }
 
         /// <summary>
