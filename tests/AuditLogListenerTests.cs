@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.ServiceProcess;
 using System.Text;
+using System.Threading;
 using AuditLogListener;
 using Xunit;
 using Listener = AuditLogListener.Listeners.AuditLogListener;
@@ -117,21 +118,29 @@ namespace BackEnd.Tests
             try
             {
                 Assert.True(Printed(output, "|Success|"));
-                using (var client = new TcpClient("127.0.0.1", port))
+                var longInput = "user=bob;" + new string('x', 1500);
+                foreach (var message in new[] { Message, Message.Replace("user=bob", longInput) })
                 {
-                    var stream = client.GetStream();
-                    stream.ReadTimeout = 5000;
-                    var bytes = Encoding.ASCII.GetBytes(Message);
-                    stream.Write(bytes, 0, bytes.Length);
-                    var echo = new byte[bytes.Length];
-                    var read = 0;
-                    while (read < echo.Length)
+                    using (var client = new TcpClient("127.0.0.1", port))
                     {
-                        read += stream.Read(echo, read, echo.Length - read);
+                        var stream = client.GetStream();
+                        stream.ReadTimeout = 5000;
+                        // Each message goes in two writes, so that it reaches the listener in more than one read.
+                        var bytes = Encoding.ASCII.GetBytes(message);
+                        stream.Write(bytes, 0, bytes.Length / 2);
+                        Thread.Sleep(200);
+                        stream.Write(bytes, bytes.Length / 2, bytes.Length - bytes.Length / 2);
+                        var echo = new byte[bytes.Length];
+                        var read = 0;
+                        while (read < echo.Length)
+                        {
+                            read += stream.Read(echo, read, echo.Length - read);
+                        }
+                        Assert.Equal(message, Encoding.ASCII.GetString(echo));
                     }
-                    Assert.Equal(Message, Encoding.ASCII.GetString(echo));
                 }
                 Assert.True(Printed(output, "INFO " + Parsed));
+                Assert.True(Printed(output, "INFO " + Parsed.Replace("user=bob", longInput)));
             }
             finally
             {
@@ -165,6 +174,18 @@ namespace BackEnd.Tests
             Assert.EndsWith("|Login|user=bob|||", listener.ParseMessage(withoutOutput));
             var withoutSuccess = Message.Replace(" Success:True", "");
             Assert.EndsWith("|Login|user=bob|token||", listener.ParseMessage(withoutSuccess));
+        }
+
+        [Fact]
+        public void ListenerWithoutItsSettingsSaysWhyAndStillStops()
+        {
+            var log = TestSupport.CaptureLog(NLog.LogLevel.Error);
+            var listener = new Listener();
+            // The tests' own configuration holds none of the listener's settings.
+            listener.Init();
+            Assert.False(listener.IsInitialized);
+            Assert.Contains(log.Logs, l => l.StartsWith("ERROR The listener could not be set up from its settings"));
+            listener.StopListening();
         }
 
         [Fact]

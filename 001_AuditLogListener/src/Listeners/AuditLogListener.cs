@@ -1,4 +1,6 @@
 using AuditLogListener.Interfaces;
+using EVREREN.Integration.Common.Extensions;
+using EVREREN.Integration.Common.Logging;
 using System;
 using System.Configuration;
 using System.Net;
@@ -51,8 +53,9 @@ namespace AuditLogListener.Listeners
           InternalListener = new InternalUdpListener(IpAddress, Port);
         }
       }
-      catch (Exception) {
+      catch (Exception ex) {
         IsInitialized = false;
+        EVRERENLogger.Error("The listener could not be set up from its settings (ipAddress, isIpv4, port, isTcp): " + ex.Unwind());
       }
     }
 
@@ -71,7 +74,7 @@ namespace AuditLogListener.Listeners
 
     public override void StopListening()
     {
-      InternalListener.StopListening();
+      InternalListener?.StopListening();
       InternalListener = null;
     }
 

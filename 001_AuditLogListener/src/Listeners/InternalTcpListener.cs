@@ -35,6 +35,7 @@ namespace AuditLogListener.Listeners
           EVRERENLogger.Debug(string.Format("Connect on port {0} at ip {1} for TCP.", Port, IpAddress));
 
           NetworkStream stream = client.GetStream();
+          var received = new StringBuilder();
           int i = TryReadFromStream(bytes, stream);
 
           while (i != 0) {
@@ -48,11 +49,13 @@ namespace AuditLogListener.Listeners
               EVRERENLogger.Fatal("An IOException was caught while writing to the stream. This probably means that the server closed the connection.: " + ex.Unwind());
             }
 
-            if (data != string.Empty) {
-              EVRERENLogger.Info(ParseMessage(data));
-            }
-
+            received.Append(data);
             i = TryReadFromStream(bytes, stream);
+          }
+
+          // A message may arrive in several reads; it is whole once the sender closes the connection.
+          if (received.Length > 0) {
+            EVRERENLogger.Info(ParseMessage(received.ToString()));
           }
 
           client.Close();
