@@ -57,24 +57,7 @@ namespace EVREREN.Integration.SelroFen
             if (!m_aapi.SSLValidation)
             {
                 // Disable SSL Validation for the Archer host only if settings dictate to do so.
-                ServicePointManager.ServerCertificateValidationCallback += (sender, cert, chain, sslPolicyErrors) =>
-                {
-                    if (sslPolicyErrors == SslPolicyErrors.None)
-                    {
-                        return true;
-                    }
-
-                    HttpWebRequest request = sender as HttpWebRequest;
-                    Uri archerUri;
-                    if (request != null && request.RequestUri != null
-                        && Uri.TryCreate(m_aapi.ArcherBaseUrl, UriKind.Absolute, out archerUri)
-                        && string.Equals(request.RequestUri.Host, archerUri.Host, StringComparison.OrdinalIgnoreCase))
-                    {
-                        return true;
-                    }
-
-                    return false;
-                };
+                ServicePointManager.ServerCertificateValidationCallback += (sender, cert, chain, sslPolicyErrors) => AcceptsCertificate(m_aapi, sender, sslPolicyErrors);
             }
 
             m_restClient = new HttpClient(new HttpClientHandler() { UseCookies = false });
@@ -84,6 +67,29 @@ namespace EVREREN.Integration.SelroFen
             m_restClient.DefaultRequestHeaders.Add("Accept", "*/*");
             m_restClient.DefaultRequestHeaders.Add("User-Agent", m_aapi.HttpUserAgent);
             m_restClient.DefaultRequestHeaders.Add("Authorization", "Archer session-id=\"" + m_aapi.GetSessionToken() + "\"");
+        }
+
+        /// <summary>
+        /// The certificate check that both helpers register when SSL validation is off: a certificate
+        /// with errors is accepted for the Archer host alone.
+        /// </summary>
+        internal static bool AcceptsCertificate(ArcherAPI aapi, object sender, SslPolicyErrors sslPolicyErrors)
+        {
+            if (sslPolicyErrors == SslPolicyErrors.None)
+            {
+                return true;
+            }
+
+            HttpWebRequest request = sender as HttpWebRequest;
+            Uri archerUri;
+            if (request != null && request.RequestUri != null
+                && Uri.TryCreate(aapi.ArcherBaseUrl, UriKind.Absolute, out archerUri)
+                && string.Equals(request.RequestUri.Host, archerUri.Host, StringComparison.OrdinalIgnoreCase))
+            {
+                return true;
+            }
+
+            return false;
         }
 
         private String HTTP_Get_Call(String Path, Dictionary<string, string> Headers)

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Xml.Linq;
 using System.Net;
-using System.Net.Security;
 using System.Text;
 using EVREREN.Integration.Common.Extensions;
 using EVREREN.Integration.SelroFen.Models;
@@ -29,8 +28,7 @@ namespace EVREREN.Integration.SelroFen
             if (!m_aapi.SSLValidation)
             {
                 // Certificate errors are overlooked for the Archer host alone.
-                ServicePointManager.ServerCertificateValidationCallback += (sender, cert, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None
-                    || (sender is HttpWebRequest request && string.Equals(request.RequestUri.Host, new Uri(m_aapi.ArcherBaseUrl).Host, StringComparison.OrdinalIgnoreCase));
+                ServicePointManager.ServerCertificateValidationCallback += (sender, cert, chain, sslPolicyErrors) => ArcherRestHelper.AcceptsCertificate(m_aapi, sender, sslPolicyErrors);
             }
 
             m_soapCLient = new HttpClient(new HttpClientHandler { UseCookies = false });
