@@ -162,12 +162,7 @@ namespace EVREREN.Integration.SelroFen
       if (TryLoadConfigValue(key, out resultString) == false)
       {
         string error = "The appSettings key \"" + key + "\" was not found in the configuration file.";
-        if (isFailureFatal)
-        {
-          EVRERENLogger.Error(error);
-          throw new ConfigurationErrorsException(error);
-        }
-        EVRERENLogger.Warn(error);
+        ReportConfigFailure(error, isFailureFatal);
       }
 
       return resultString;
@@ -179,12 +174,7 @@ namespace EVREREN.Integration.SelroFen
       if (TryLoadConfigValue(key, out resultString) == false)
       {
         string error = "The appSettings key \"" + key + "\" was not found in the configuration file.";
-        if (isFailureFatal)
-        {
-          EVRERENLogger.Error(error);
-          throw new ConfigurationErrorsException(error);
-        }
-        EVRERENLogger.Warn(error);
+        ReportConfigFailure(error, isFailureFatal);
         resultString = "false";
       }
 
@@ -194,12 +184,7 @@ namespace EVREREN.Integration.SelroFen
       if (bool.TryParse(resultString, out result) == false)
       {
         string error = "A bool was expected for appSettings key \"" + key + "\" but " + resultString + " was received. Please confirm that the value in the config file is true or false.";
-        if (isFailureFatal)
-        {
-          EVRERENLogger.Error(error);
-          throw new ConfigurationErrorsException(error);
-        }
-        EVRERENLogger.Warn(error);
+        ReportConfigFailure(error, isFailureFatal);
       }
       return result;
     }
@@ -227,12 +212,7 @@ namespace EVREREN.Integration.SelroFen
         if (DateTime.TryParse(resultString, out resultDate) == false)
         {
           string error = "A date was expected for appSetting key \"" + key + "\" but " + resultString + " was received. Please confirm that the value in the config file is a valid date value.";
-          if (isFailureFatal)
-          {
-            EVRERENLogger.Error(error);
-            throw new ConfigurationErrorsException(error);
-          }
-          EVRERENLogger.Warn(error);
+          ReportConfigFailure(error, isFailureFatal);
         }
       }
       return resultDate;
@@ -259,17 +239,25 @@ namespace EVREREN.Integration.SelroFen
         if (int.TryParse(resultString, out theInt) == false)
         {
           string error = "An int was expected for appSettings key \"" + key + "\" but " + resultString + " was received. Please confirm that the value in the config file is a valid integer value.";
-          if (isFailureFatal)
-          {
-            EVRERENLogger.Error(error);
-            throw new ConfigurationErrorsException(error);
-          }
-          EVRERENLogger.Warn(error);
+          ReportConfigFailure(error, isFailureFatal);
           theInt = -1;
         }
       }
 
       return theInt;
+    }
+
+    /// <summary>
+    /// A fatal failure is logged as an error and thrown; any other is logged as a warning.
+    /// </summary>
+    private static void ReportConfigFailure(string error, bool isFailureFatal)
+    {
+      if (isFailureFatal)
+      {
+        EVRERENLogger.Error(error);
+        throw new ConfigurationErrorsException(error);
+      }
+      EVRERENLogger.Warn(error);
     }
 
     private static bool TryLoadConfigValue(string key, out string result)
