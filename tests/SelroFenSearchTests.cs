@@ -43,9 +43,10 @@ namespace BackEnd.Tests
                 var notes = new ArcherField(ArcherFieldType.SubForm, 108);
                 notes.AddSelectedItem(new ArcherSubFormRecord(note.ContentId));
                 record.AddField(notes);
+                // One at a time, so that the ids, and with them the search order, follow the titles.
+                api.CreateUpdateContentRecords(new List<ArcherRecord> { record });
                 records.Add(record);
             }
-            api.CreateUpdateContentRecords(records);
             Assert.All(records, r => Assert.False(r.APIFailure, r.APIErrorMessage));
             return records;
         }
