@@ -18,7 +18,7 @@ namespace EVREREN.Integration.SelroFen
         private const string SOAP_FIELD_PATH = "/ws/field.asmx";
         private const string SOAP_RECORD_PATH = "/ws/record.asmx";
         
-        private HttpClient m_soapCLient;
+        private HttpClient m_soapClient;
         private ArcherAPI m_aapi;
 
         public ArcherSoapHelper(ArcherAPI APIInstance)
@@ -31,16 +31,16 @@ namespace EVREREN.Integration.SelroFen
                 ServicePointManager.ServerCertificateValidationCallback += (sender, cert, chain, sslPolicyErrors) => ArcherRestHelper.AcceptsCertificate(m_aapi, sender, sslPolicyErrors);
             }
 
-            m_soapCLient = new HttpClient(new HttpClientHandler { UseCookies = false });
-            m_soapCLient.DefaultRequestHeaders.Add("User-Agent", m_aapi.HttpUserAgent);
-            m_soapCLient.Timeout = new TimeSpan(0, 0, 0, 0, m_aapi.HttpTimeout);
+            m_soapClient = new HttpClient(new HttpClientHandler { UseCookies = false });
+            m_soapClient.DefaultRequestHeaders.Add("User-Agent", m_aapi.HttpUserAgent);
+            m_soapClient.Timeout = new TimeSpan(0, 0, 0, 0, m_aapi.HttpTimeout);
         }
 
         private string Post_Sync(string RawCallPath, string SOAPAction, string HTTPBody)
         {           
             var httpContent = new StringContent(HTTPBody, Encoding.UTF8, "text/xml");
             httpContent.Headers.Add("SOAPAction", SOAPAction);
-            var responseMessage = m_soapCLient.PostAsync(RawCallPath, httpContent).Result;
+            var responseMessage = m_soapClient.PostAsync(RawCallPath, httpContent).Result;
 
             return Handle_HTTP_Response(responseMessage);
         }
