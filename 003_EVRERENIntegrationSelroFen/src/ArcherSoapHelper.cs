@@ -309,8 +309,7 @@ namespace EVREREN.Integration.SelroFen
 
         public string GetValuesListValueGuidById(int ValueId)
         {
-            string GUID = GetValuesListValueById(ValueId).Element("SelectDefValue").Element("guid").Value;
-            return GUID;
+            return GetValuesListValueById(ValueId).Element("SelectDefValue").Element("guid").Value;
         }
 
         public int GetValuesListValueIdByGuid(string guid)
@@ -381,8 +380,7 @@ namespace EVREREN.Integration.SelroFen
             string Base64 = Archer_SOAP_Post_Unescape(SOAP_RECORD_PATH,
                                     "PerformMailMerge", XmlRequest);
 
-            byte[] Bytes = Convert.FromBase64String(Base64);
-            return Bytes;
+            return Convert.FromBase64String(Base64);
         }
 
 
@@ -527,9 +525,8 @@ namespace EVREREN.Integration.SelroFen
             {
                 foreach (var aggregate in xmlReportGroup.Element("Aggregates").Elements("Aggregate"))
                 {
-                    var reportAggregate = new ArcherReportAggregate();
-                    reportAggregate = GenerateReportAggregateFromXmlAggregate(aggregate);
-                    if (reportAggregate != null) { reportGroup.AddAggregate(reportAggregate); };
+                    var reportAggregate = GenerateReportAggregateFromXmlAggregate(aggregate);
+                    if (reportAggregate != null) { reportGroup.AddAggregate(reportAggregate); }
                 }
             }
             return reportGroup;

@@ -22,7 +22,7 @@ namespace EVREREN.Integration.SelroFen.Models
     public string TrackingValue;
 
     /// <summary>
-    /// ArcherThread Constructor
+    /// ArcherCustomThread Constructor
     /// </summary>
     /// <param name="TrackingValue">Value to track and assoc. with the incoming result.</param>
     /// <param name="restHelper">Instance of an ArcherRestHelper</param>
@@ -56,7 +56,7 @@ namespace EVREREN.Integration.SelroFen.Models
       {
         // Exceptions thrown inside the invoked method arrive wrapped in TargetInvocationException,
         // so ErrorInfo holds the wrapper's message.
-        response = matchMethod.Invoke((ArcherRestHelper)restHelper, pArray);
+        response = matchMethod.Invoke(restHelper, pArray);
       }
       catch (Exception ex)
       {
