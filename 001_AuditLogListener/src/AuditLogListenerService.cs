@@ -20,8 +20,7 @@ namespace AuditLogListener
 
     protected override void OnStart(string[] args)
     {
-      var threadStarter = new ThreadStart(StartListening);
-      m_listenerThread = new Thread(threadStarter);
+      m_listenerThread = new Thread(StartListening);
       m_listenerThread.Start();
     }
 
