@@ -218,11 +218,11 @@ namespace ArcherStandIn
         }
 
         /// <summary>
-        /// Keeps dates as the text that the caller sent.
+        /// Keeps dates as the text that the caller sent. An empty body is an empty object.
         /// </summary>
         private static JObject ParseBody(string body)
         {
-            return JsonConvert.DeserializeObject<JObject>(body, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+            return body.Trim() == "" ? new JObject() : JsonConvert.DeserializeObject<JObject>(body, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
         }
 
         private IEnumerable<JObject> Items(string name)
@@ -260,7 +260,7 @@ namespace ArcherStandIn
         /// </summary>
         private JToken Users(string verb, string parent, int id, string body)
         {
-            var request = body.Trim() == "" ? new JObject() : ParseBody(body);
+            var request = ParseBody(body);
             var userId = parent == "system/userpassword" ? (int?)request["UserId"] ?? -1 : id;
             var user = User(userId);
             var users = (JArray)m_data["Users"];
@@ -328,7 +328,7 @@ namespace ArcherStandIn
         /// </summary>
         private JToken DataFeeds(string parent, int id, string body, string token)
         {
-            var request = body.Trim() == "" ? new JObject() : ParseBody(body);
+            var request = ParseBody(body);
             var feedId = (int?)request["DataFeedId"];
             var runs = m_feedRuns.Where(r => feedId == null || (int)r["DataFeedId"] == feedId);
             switch (parent)
@@ -504,12 +504,15 @@ namespace ArcherStandIn
             catch (Exception ex)
             {
                 status = 500;
-                return new XElement(SoapNs + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", SoapNs), new XElement(SoapNs + "Body", new XElement(SoapNs + "Fault",
-                    new XElement("faultcode", "soap:Server"), new XElement("faultstring", ex.Message)))).ToString();
+                return Envelope(new XElement(SoapNs + "Fault", new XElement("faultcode", "soap:Server"), new XElement("faultstring", ex.Message)));
             }
             status = 200;
-            return new XElement(SoapNs + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", SoapNs), new XElement(SoapNs + "Body",
-                new XElement(ArcherNs + (operation + "Response"), new XElement(ArcherNs + (operation + "Result"), result)))).ToString();
+            return Envelope(new XElement(ArcherNs + (operation + "Response"), new XElement(ArcherNs + (operation + "Result"), result)));
+        }
+
+        private static string Envelope(XElement content)
+        {
+            return new XElement(SoapNs + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", SoapNs), new XElement(SoapNs + "Body", content)).ToString();
         }
 
         private JObject ValuesListValue(Func<JToken, bool> match)
