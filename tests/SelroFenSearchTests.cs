@@ -27,22 +27,16 @@ namespace BackEnd.Tests
                 var evidence = new ArcherFile(-1) { Name = title + ".txt", Bytes = Encoding.UTF8.GetBytes(title) };
                 api.CreateFiles(new List<ArcherFile> { evidence });
                 var note = new ArcherRecord { LevelId = 81 };
-                note.AddField(new ArcherField(ArcherFieldType.Text, 202) { Value = "Note on " + title });
+                note.AddField(SelroFenTests.Field(ArcherFieldType.Text, 202, "Note on " + title));
                 api.CreateUpdateContentRecords(new List<ArcherRecord> { note }, 108);
 
                 var record = new ArcherRecord { LevelId = 71 };
-                record.AddField(new ArcherField(ArcherFieldType.Text, 102) { Value = title });
-                record.AddField(new ArcherField(ArcherFieldType.Numeric, 103) { Value = title.Length.ToString() });
-                record.AddField(new ArcherField(ArcherFieldType.Date, 104) { Value = "2026-12-14T00:00:00" });
-                var status = new ArcherField(ArcherFieldType.ValuesList, 105);
-                status.AddSelectedItem(new ArcherValuesListValue(title.Contains("closed") ? 602 : 601));
-                record.AddField(status);
-                var attachment = new ArcherField(ArcherFieldType.Attachement, 109);
-                attachment.AddSelectedItem(evidence);
-                record.AddField(attachment);
-                var notes = new ArcherField(ArcherFieldType.SubForm, 108);
-                notes.AddSelectedItem(new ArcherSubFormRecord(note.ContentId));
-                record.AddField(notes);
+                record.AddField(SelroFenTests.Field(ArcherFieldType.Text, 102, title));
+                record.AddField(SelroFenTests.Field(ArcherFieldType.Numeric, 103, title.Length.ToString()));
+                record.AddField(SelroFenTests.Field(ArcherFieldType.Date, 104, "2026-12-14T00:00:00"));
+                record.AddField(SelroFenTests.Field(ArcherFieldType.ValuesList, 105, "", new ArcherValuesListValue(title.Contains("closed") ? 602 : 601)));
+                record.AddField(SelroFenTests.Field(ArcherFieldType.Attachement, 109, "", evidence));
+                record.AddField(SelroFenTests.Field(ArcherFieldType.SubForm, 108, "", new ArcherSubFormRecord(note.ContentId)));
                 // One at a time, so that the ids, and with them the search order, follow the titles.
                 api.CreateUpdateContentRecords(new List<ArcherRecord> { record });
                 records.Add(record);

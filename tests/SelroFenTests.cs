@@ -102,7 +102,7 @@ namespace BackEnd.Tests
             m_standIn = standIn;
         }
 
-        private static ArcherField Field(ArcherFieldType type, int id, string value = "", params ArcherSelectedObject[] items)
+        internal static ArcherField Field(ArcherFieldType type, int id, string value = "", params ArcherSelectedObject[] items)
         {
             var field = new ArcherField(type, id) { Value = value };
             foreach (var item in items)
